@@ -1,0 +1,972 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using Dapper;
+using MaterialDesignThemes.Wpf;
+using ObsaRex.Database;
+using ObsaRex.Models;
+using ObsaRex.Services;
+using ObsaRex.Utils;
+using ObsaRex.Views;
+
+namespace ObsaRex
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Opens a book in its own tab, or focuses its tab if already open. Page order: explicit
+        /// initialPage above 0, else the saved last page, else 1. A book with no resolvable PDF and
+        /// no Unicode pages offers an online download instead of opening.
+        /// </summary>
+        internal void OpenBookInTab(Book book, int initialPage = -1, string focusTab = "TOC", bool openSideBySide = false, string highlightQuery = null)
+        {
+            // Check if book is already open
+            foreach (TabItem item in DocumentTabControl.Items)
+            {
+                if (item.Header is Grid headerGrid)
+                {
+                    // Open tabs are matched by the title text in their header, not by book Id, so
+                    // this relies on the header layout built further down staying a Grid whose
+                    // first TextBlock holds book.Name.
+                    TextBlock titleTxt = headerGrid.Children.OfType<TextBlock>().FirstOrDefault();
+                    if (titleTxt != null && titleTxt.Text == book.Name)
+                    {
+                        DocumentTabControl.SelectedItem = item;
+                        TocTabItem.Visibility = Visibility.Visible;
+                        NotesTabItem.Visibility = Visibility.Visible;
+                        SidebarColumn.Width = new GridLength(380);
+                        if (focusTab == "Notes")
+                            SidebarTabControl.SelectedItem = NotesTabItem;
+                        else if (focusTab == "Bookmarks")
+                            SidebarTabControl.SelectedItem = BookmarksTabItem;
+                        else
+                            SidebarTabControl.SelectedItem = TocTabItem;
+
+                        // Re-navigation runs only when the caller asks for a page, a side-by-side
+                        // view or a highlight. A plain re-open just focuses the tab and shows the
+                        // "already open" snackbar.
+                        if (initialPage > 0 || openSideBySide || !string.IsNullOrEmpty(highlightQuery))
+                        {
+                            var grid = item.Content as Grid;
+                            // The tab content Grid carries this delegate in its Tag, set near the
+                            // end of this method. Its argument order is page, query, sideBySide.
+                            if (grid != null && grid.Tag is Action<int, string, bool> action)
+                            {
+                                action(initialPage, highlightQuery, openSideBySide);
+                                return;
+                            }
+                        }
+                        MainSnackbar.MessageQueue?.Enqueue("یہ کتاب پہلے سے ہی کھلی ہوئی ہے", null, null, null, false, true, TimeSpan.FromSeconds(3));
+                        return;
+                    }
+                }
+            }
+
+            int targetPage = _database.GetLastPage(book.Id);
+            // For example, initialPage 0 with saved page 15 gives 15. With nothing saved,
+            // GetLastPage returning 0 gives 1.
+            int currentPage = (initialPage > 0) ? initialPage : (targetPage > 0 ? targetPage : 1);
+            int startPdfPage = _database.GetBookStartPdfPage(book.Id);
+            string finalPdfPath2 = PdfPathHelper.ResolvePdfPath(book, _database);
+            int maxPageNum = _database.GetBookMaxUnicodePage(book.Id);
+            // An empty resolved PDF path is the only test for a Unicode-only book. The PDF panel,
+            // renderer and page-count lookup are all skipped on this flag.
+            bool isUnicodeOnlyBook = string.IsNullOrEmpty(finalPdfPath2);
+
+            int totalBookPages = 0;
+            // Neither a PDF nor any Unicode page exists, so there is nothing to show locally.
+            if (isUnicodeOnlyBook && maxPageNum <= 0)
+            {
+                var result = MessageBox.Show(
+                    $"کتاب «{book.Name}» مکتبہ میں موجود نہیں ہے۔\nکیا آپ اسے آن لائن (سٹریمنگ کے ذریعے) ڈاؤنلوڈ کر کے کھولنا چاہتے ہیں؟",
+                    "آن لائن کتاب ڈاؤنلوڈ",
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Question);
+
+                if (result == MessageBoxResult.Yes)
+                {
+                    // The download call is not awaited. This method returns at once and does not
+                    // build a tab on this path.
+                    DownloadSingleBookAndOpenAsync(book, true, initialPage, focusTab, openSideBySide, highlightQuery);
+                    return;
+                }
+                else
+                {
+                    MainSnackbar.MessageQueue?.Enqueue("اس کتاب کی فائل موجود نہیں ہے", null, null, null, false, true, TimeSpan.FromSeconds(3));
+                    return;
+                }
+            }
+            else if (isUnicodeOnlyBook)
+            {
+                // Unicode-only books always show the text panel. Their total page count is the
+                // highest Unicode page number rather than a PDF page count.
+                openSideBySide = true;
+                totalBookPages = maxPageNum;
+            }
+
+            // Create Tab Header with Close Button
+            Grid headerPanel = new Grid();
+            headerPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headerPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            TextBlock headerTextBlock = new TextBlock
+            {
+                Text = book.Name,
+                Margin = new Thickness(0, 0, 8, 0),
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                MaxWidth = 180
+            };
+            Grid.SetColumn(headerTextBlock, 0);
+
+            Button closeBtn = new Button
+            {
+                Content = "X",
+                Padding = new Thickness(0),
+                Margin = new Thickness(4, 0, 0, 0),
+                Width = 20,
+                Height = 20,
+                Background = System.Windows.Media.Brushes.Transparent,
+                BorderBrush = System.Windows.Media.Brushes.Transparent,
+                Foreground = System.Windows.Media.Brushes.Gray,
+                Cursor = System.Windows.Input.Cursors.Hand,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(closeBtn, 1);
+
+            headerPanel.Children.Add(headerTextBlock);
+            headerPanel.Children.Add(closeBtn);
+
+            // Create TabItem
+            TabItem tabItem = new TabItem();
+            tabItem.Header = headerPanel;
+
+            // Declared before the close handler so the handler can capture it. The real body is
+            // assigned further down, before the tab can be clicked.
+            Action saveCurrentPageAction = null;
+            closeBtn.Click += (s, ev) =>
+            {
+                // Marks the click handled so it does not also act on the tab header the button
+                // sits in.
+                ev.Handled = true;
+                // Force save last viewed page to database before closing
+                saveCurrentPageAction?.Invoke();
+                DocumentTabControl.Items.Remove(tabItem);
+
+                // If no other book tabs remain, collapse sidebar and navigate back to Home
+                if (DocumentTabControl.Items.Cast<object>().All(t => t == HomeTab))
+                {
+                    TocTabItem.Visibility = Visibility.Collapsed;
+                    NotesTabItem.Visibility = Visibility.Collapsed;
+                    BookmarksTabItem.Visibility = Visibility.Collapsed;
+                    SidebarColumn.Width = new GridLength(0);
+                    DocumentTabControl.SelectedItem = HomeTab;
+                }
+            };
+
+            Grid grid3 = new Grid();
+            grid3.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid3.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+
+            // Reader palette for theme-aware chrome on this tab.
+            var readerPalette = ObsaRex.Services.ThemeService.GetPalette(null);
+
+            Border borderTop = new Border
+            {
+                Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.ReaderToolbarBg),
+                BorderBrush = ObsaRex.Services.ThemeService.HexBrush(readerPalette.CardBorder),
+                BorderThickness = new Thickness(0, 0, 0, 1.5),
+                Margin = new Thickness(0, 0, 0, 4)
+            };
+
+            StackPanel stackPanel = new StackPanel
+            {
+                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Background = System.Windows.Media.Brushes.Transparent
+            };
+
+            // ── Navigation Controls ──────────────────────────────────────────
+            WrapPanel stackPanel2 = new WrapPanel
+            {
+                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Visibility = Visibility.Collapsed,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(6, 2, 6, 2)
+            };
+
+            Button btnPrev = new Button { Content = "◀ پچھلا صفحہ" };
+            ApplyPrimaryStyle(btnPrev, null, null);
+
+            TextBox txtPage = new TextBox
+            {
+                Text = currentPage.ToString(),
+                Width = 55,
+                Height = 32,
+                VerticalAlignment = VerticalAlignment.Center,
+                VerticalContentAlignment = VerticalAlignment.Center,
+                TextAlignment = TextAlignment.Center,
+                FontWeight = System.Windows.FontWeights.Bold,
+                FontSize = 14,
+                Margin = new Thickness(4, 0, 2, 0)
+            };
+
+            TextBlock txtTotalPages = new TextBlock
+            {
+                Text = totalBookPages > 0 ? $"/ {totalBookPages}" : "",
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(2, 0, 6, 0),
+                FontSize = 13,
+                Foreground = System.Windows.Media.Brushes.DimGray
+            };
+
+            // Fetch the PDF's total page count in the background
+            _ = Task.Run(async () =>
+            {
+                if (!isUnicodeOnlyBook && !string.IsNullOrEmpty(finalPdfPath2))
+                {
+                    string pdfPath = App.Library.GetCachedFilePath(finalPdfPath2);
+                    if (pdfPath != null && System.IO.File.Exists(pdfPath))
+                    {
+                        try
+                        {
+                            using (var doc = PdfiumViewer.PdfDocument.Load(pdfPath))
+                            {
+                                // Pages before startPdfPage are not counted. For example, 300 PDF
+                                // pages with startPdfPage 5 gives "/ 296".
+                                int actualTotal = doc.PageCount - startPdfPage + 1;
+                                // The label belongs to the UI thread, so the update is marshalled
+                                // through the Dispatcher.
+                                await Dispatcher.InvokeAsync(() =>
+                                {
+                                    if (txtTotalPages != null)
+                                    {
+                                        txtTotalPages.Text = $"/ {actualTotal}";
+                                    }
+                                });
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+            });
+
+            Button btnNext = new Button { Content = "اگلا صفحہ ▶" };
+            ApplyPrimaryStyle(btnNext, null, null);
+
+            Button btnEdit = new Button { Content = "ترمیم" };
+            ApplyPrimaryStyle(btnEdit, null, null);
+            btnEdit.Margin = new Thickness(12, 3, 3, 3);
+
+            Button btnSave = new Button { Content = "محفوظ کریں", IsEnabled = false };
+            ApplyPrimaryStyle(btnSave, "ActionBtnBgBrush", "ActionBtnFgBrush");
+
+            Button btnAddWordFile = new Button { Content = "ورڈ فائل شامل کریں" };
+            ApplyPrimaryStyle(btnAddWordFile, "SecondaryBtnBgBrush", "ActionBtnFgBrush");
+            btnAddWordFile.Margin = new Thickness(8, 3, 3, 3);
+
+            Button btnFontSettings = new Button { Content = "⚙️ یونیکوڈ سیٹنگ / پریویو", ToolTip = "موجودہ یونیکوڈ صفحات اور عنوانات کی دوبارہ سیٹنگ کے لیے پریویو ونڈو کھولیں" };
+            ApplyPrimaryStyle(btnFontSettings, "ActionBtnBgBrush", "ActionBtnFgBrush");
+
+            Button btnZoomOut = new Button { Content = "A−", ToolTip = "یونیکوڈ فونٹ چھوٹا کریں" };
+            ApplyPrimaryStyle(btnZoomOut, null, null);
+            btnZoomOut.Margin = new Thickness(8, 3, 2, 3);
+
+            Button btnZoomIn = new Button { Content = "A+", ToolTip = "یونیکوڈ فونٹ بڑا کریں" };
+            ApplyPrimaryStyle(btnZoomIn, null, null);
+            btnZoomIn.Margin = new Thickness(2, 3, 3, 3);
+
+            stackPanel2.Children.Add(btnPrev);
+            stackPanel2.Children.Add(txtPage);
+            stackPanel2.Children.Add(txtTotalPages);
+            stackPanel2.Children.Add(btnNext);
+            stackPanel2.Children.Add(btnEdit);
+            stackPanel2.Children.Add(btnSave);
+            stackPanel2.Children.Add(btnAddWordFile);
+            stackPanel2.Children.Add(btnFontSettings);
+            stackPanel2.Children.Add(btnZoomOut);
+            stackPanel2.Children.Add(btnZoomIn);
+
+            stackPanel.Children.Add(stackPanel2);
+            borderTop.Child = stackPanel;
+            Grid.SetRow(borderTop, 0);
+            grid3.Children.Add(borderTop);
+
+            Grid grid4 = new Grid();
+            Grid.SetRow(grid4, 1);
+
+            grid4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
+            grid4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            // Unicode text view
+            RichTextBox textBox = new RichTextBox
+            {
+                Style = null,
+                IsReadOnly = true,
+                AcceptsReturn = true,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                VerticalContentAlignment = VerticalAlignment.Top,
+                FontSize = 20,
+                Padding = new Thickness(16, 10, 16, 16),
+                BorderThickness = new Thickness(0),
+                FlowDirection = System.Windows.FlowDirection.RightToLeft,
+                Foreground = ObsaRex.Services.ThemeService.HexBrush(readerPalette.TextPrimary),
+                Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.ReaderPageBg),
+                ContextMenu = null
+            };
+            textBox.ContextMenuOpening += (_, e) => { e.Handled = true; }; // disable context menu entirely
+
+            // Selection popup: shown when the user selects text in the Unicode view
+            StackPanel selectionBar = new StackPanel
+            {
+                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                FlowDirection = System.Windows.FlowDirection.RightToLeft
+            };
+
+            Button MakeSelectionButton(string text)
+            {
+                return new Button
+                {
+                    Content = text,
+                    Margin = new Thickness(2, 0, 2, 0),
+                    Padding = new Thickness(8, 2, 8, 2),
+                    Background = System.Windows.Media.Brushes.Transparent,
+                    BorderBrush = System.Windows.Media.Brushes.Transparent,
+                    Foreground = ObsaRex.Services.ThemeService.HexBrush(readerPalette.TextPrimary),
+                    Cursor = System.Windows.Input.Cursors.Hand
+                };
+            }
+
+            Button btnSearchInBook = MakeSelectionButton("📝 نوٹس");
+            Button btnBookmarkPage = MakeSelectionButton("🔖 بک مارک");
+            Button btnSearchInToc = MakeSelectionButton("📑 فہرست");
+            Button btnSearchInTags = MakeSelectionButton("🏷️ ٹیگز");
+
+            selectionBar.Children.Add(btnSearchInBook);
+            selectionBar.Children.Add(btnBookmarkPage);
+            selectionBar.Children.Add(btnSearchInToc);
+            selectionBar.Children.Add(btnSearchInTags);
+
+            // Popup opens at the mouse position.
+            Popup selectionPopup = new Popup
+            {
+                AllowsTransparency = true,
+                StaysOpen = false,
+                Placement = PlacementMode.MousePoint,
+                HorizontalOffset = 8,
+                VerticalOffset = -44,
+                Child = new Border
+                {
+                    Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.HeaderStart),
+                    BorderBrush = ObsaRex.Services.ThemeService.HexBrush(readerPalette.HeaderBorder),
+                    BorderThickness = new Thickness(1.5),
+                    CornerRadius = new CornerRadius(10),
+                    Padding = new Thickness(6, 5, 6, 5),
+                    Child = selectionBar
+                }
+            };
+
+            // Used by every selection action. It removes page-number tokens such as "ص 12", "(صفحہ
+            // 3)" or "page 7", then collapses all whitespace runs to single spaces and trims.
+            Func<string> getSelectedCleanText = () =>
+            {
+                string sel = textBox.Selection.Text ?? "";
+                // strip any embedded page-number tokens (e.g. ص 12)
+                sel = System.Text.RegularExpressions.Regex.Replace(sel, @"(?:\s|^)\(?(?:ص|page|صفحہ)\s*\d+\)?", " ");
+                sel = System.Text.RegularExpressions.Regex.Replace(sel, @"\s+", " ").Trim();
+                return sel;
+            };
+
+            Action showSelectionPopupIfNeeded = () =>
+            {
+                string sel = getSelectedCleanText();
+                // A selection shorter than 2 characters after cleaning never opens the popup. The
+                // action buttons apply the same 2-character minimum.
+                bool hasSel = sel.Length >= 2;
+
+                if (selectionPopup != null)
+                {
+                    if (hasSel)
+                    {
+                        selectionPopup.IsOpen = true;
+                    }
+                    else
+                    {
+                        selectionPopup.IsOpen = false;
+                    }
+                }
+            };
+
+            // Deferred so the check runs after the RichTextBox has finished updating its selection
+            // for this mouse-up.
+            textBox.PreviewMouseLeftButtonUp += (_, _) => { Dispatcher.BeginInvoke(new Action(showSelectionPopupIfNeeded)); };
+            textBox.KeyUp += (_, e) =>
+            {
+                // Only key-ups with Shift held can have extended a keyboard selection, so other
+                // keys do not reopen the popup.
+                if (e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Shift))
+                    Dispatcher.BeginInvoke(new Action(showSelectionPopupIfNeeded));
+            };
+            textBox.SelectionChanged += (_, _) =>
+            {
+                // Only closes the popup here. Opening is left to the mouse-up and Shift key-up
+                // paths.
+                if (textBox.Selection.IsEmpty && selectionPopup.IsOpen)
+                    selectionPopup.IsOpen = false;
+            };
+
+            btnSearchInBook.Click += (_, _) =>
+            {
+                selectionPopup.IsOpen = false;
+                string sel = getSelectedCleanText();
+                if (sel.Length < 2) return;
+                var note = new Views.BookContentWindow(_database, book, sel, "نوٹس") { Owner = this };
+                note.Show();
+            };
+
+            // Paragraphs set their own FontSize from this value, so it overrides the RichTextBox's
+            // 20. Zoom changes it in 0.5 steps with a floor of 10.
+            double unicodeFontSize = 21.0;
+            bool highlightHeadings = true;
+            // Only non-folder TOC entries count. A paragraph becomes a heading only if its whole
+            // trimmed text equals one of these titles, ignoring case (ordinal comparison).
+            HashSet<string> tocTitles = new HashSet<string>(
+                _database.GetBookTOC(book.Id)
+                         .Where(t => t.IsFolder == 0 && !string.IsNullOrWhiteSpace(t.Title))
+                         .Select(t => t.Title.Trim()),
+                StringComparer.OrdinalIgnoreCase);
+
+            // Active search term to highlight
+            string activeHighlightQuery = highlightQuery;
+
+            // Joins non-empty trimmed blocks with a blank line between them. This is the text that
+            // Save writes back to the database.
+            Func<string> getUnicodeText = () => textBox.Document?.Blocks?
+                .Select(b => new TextRange(b.ContentStart, b.ContentEnd).Text.Trim())
+                .Where(t => !string.IsNullOrWhiteSpace(t))
+                .Aggregate("", (a, t) => a != "" ? a + "\r\n\r\n" + t : t) ?? "";
+
+            Action<string, string> setUnicodeText = (text, highlight) =>
+            {
+                textBox.Document.Blocks.Clear();
+                if (!string.IsNullOrWhiteSpace(text))
+                {
+                    // Line endings are normalised first. Every non-blank line becomes its own
+                    // paragraph and blank lines are dropped, so spacing between paragraphs comes
+                    // only from the margins.
+                    string[] paragraphs = text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
+                    foreach (string para in paragraphs)
+                    {
+                        string trimmed = para.Trim();
+                        if (string.IsNullOrWhiteSpace(trimmed)) continue;
+
+                        var p = new Paragraph(new Run(trimmed))
+                        {
+                            Margin = new Thickness(0, 2, 0, 6),
+                            FlowDirection = System.Windows.FlowDirection.RightToLeft,
+                            TextAlignment = TextAlignment.Justify,
+                            FontSize = unicodeFontSize
+                        };
+
+                        // Headings that appear in the book's TOC
+                        if (highlightHeadings && tocTitles.Contains(trimmed))
+                        {
+                            p.Margin = new Thickness(0, 10, 0, 8);
+                            // Headings are 8 points larger than body text. At the default 21 they
+                            // render at 29.
+                            p.FontSize = unicodeFontSize + 8;
+                            p.FontWeight = System.Windows.FontWeights.Bold;
+                            p.Foreground = System.Windows.Media.Brushes.DarkSlateGray;
+                        }
+
+                        textBox.Document.Blocks.Add(p);
+                    }
+                }
+
+                // Highlighting runs after all blocks are added because it searches the built
+                // document.
+                if (!string.IsNullOrEmpty(highlight))
+                {
+                    HighlightTextInDocument(textBox, highlight);
+                }
+            };
+
+            // Bookmark the current page (shown while the selection popup is open)
+            btnBookmarkPage.Click += async (_, _) =>
+            {
+                selectionPopup.IsOpen = false;
+                // Toggles the bookmark on the page being shown at click time. When adding, the
+                // cleaned selection is stored with it and may be empty.
+                if (_database.IsPageBookmarked(book.Id, currentPage))
+                    _database.RemoveBookmark(book.Id, currentPage);
+                else
+                    _database.AddBookmark(book.Id, currentPage, getSelectedCleanText());
+
+                await UpdateListByBookmarksAndNotes();
+            };
+
+            // Open the selected text in a content-search window
+            btnSearchInToc.Click += (_, _) =>
+            {
+                selectionPopup.IsOpen = false;
+                string sel = getSelectedCleanText();
+                if (sel.Length < 2) return;
+                var note = new Views.BookContentWindow(_database, book, sel, "فہرست") { Owner = this };
+                note.Show();
+            };
+
+            btnSearchInTags.Click += (_, _) =>
+            {
+                selectionPopup.IsOpen = false;
+                string sel = getSelectedCleanText();
+                if (sel.Length < 2) return;
+                var note = new Views.BookContentWindow(_database, book, sel, "سرچ") { Owner = this };
+                note.Show();
+            };
+
+            // ── Left panel: display-only page viewer ────────────────────
+            Border panel1Border = new Border
+            {
+                Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.ReaderPageBg),
+                BorderBrush = ObsaRex.Services.ThemeService.HexBrush(readerPalette.HeaderBorder),
+                BorderThickness = new Thickness(1.5),
+                CornerRadius = new CornerRadius(10),
+                Margin = new Thickness(8, 4, 8, 8),
+                Padding = new Thickness(2),
+                ClipToBounds = true,
+                Child = textBox
+            };
+            Grid.SetColumn(panel1Border, 0);
+            grid4.Children.Add(panel1Border);
+
+            GridSplitter splitter = new GridSplitter { Width = 5, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            Grid.SetColumn(splitter, 1);
+            grid4.Children.Add(splitter);
+
+            // ── Right panel: always the PDF ─────────────────────────────
+            var embedHost = new System.Windows.Forms.Integration.WindowsFormsHost();
+            System.Windows.Forms.Panel panel = new System.Windows.Forms.Panel();
+
+            embedHost.Child = panel;
+            // Every resize of the host panel passes the panel and its handle to
+            // Launcher.ResizeTab.
+            panel.Resize += (_, _) => { Launcher.ResizeTab(panel, panel.Handle); };
+
+            Grid.SetColumn(embedHost, 2);
+            grid4.Children.Add(embedHost);
+
+            grid3.Children.Add(grid4);
+            tabItem.Content = grid3;
+
+            // Escape closes the selection popup
+            tabItem.KeyDown += (s, ev) =>
+            {
+                if (ev.Key == Key.Escape && selectionPopup.IsOpen)
+                {
+                    selectionPopup.IsOpen = false;
+                    ev.Handled = true;
+                }
+            };
+
+            // Show the sidebars and select the requested one
+            TocTabItem.Visibility = Visibility.Visible;
+            NotesTabItem.Visibility = Visibility.Visible;
+            BookmarksTabItem.Visibility = Visibility.Visible;
+            SidebarColumn.Width = new GridLength(380);
+
+            if (focusTab == "Notes")
+                SidebarTabControl.SelectedItem = NotesTabItem;
+            else if (focusTab == "Bookmarks")
+                SidebarTabControl.SelectedItem = BookmarksTabItem;
+            else
+                SidebarTabControl.SelectedItem = TocTabItem;
+
+            DocumentTabControl.Items.Add(tabItem);
+            DocumentTabControl.SelectedItem = tabItem;
+
+            // Configure default view panel columns
+            if (isUnicodeOnlyBook)
+            {
+                // Unicode-only book: fill 100% left panel for Unicode text view
+                grid4.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                grid4.ColumnDefinitions[1].Width = new GridLength(0);
+                grid4.ColumnDefinitions[2].Width = new GridLength(0);
+                stackPanel2.Visibility = Visibility.Visible;
+            }
+            else if (openSideBySide)
+            {
+                // Side by side view (PDF + Unicode text shown side-by-side)
+                grid4.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                grid4.ColumnDefinitions[1].Width = new GridLength(5);
+                grid4.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                stackPanel2.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                // Default: PDF view only
+                grid4.ColumnDefinitions[0].Width = new GridLength(0);
+                grid4.ColumnDefinitions[1].Width = new GridLength(0);
+                grid4.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                stackPanel2.Visibility = Visibility.Collapsed;
+            }
+
+            // Reading Handle creates the Windows Forms window handle if it does not yet exist. The
+            // same value is reused by every later Launcher call for this tab.
+            IntPtr hwnd = panel.Handle;
+
+            DateTime ignoreTrackerUntil = DateTime.MinValue;
+            Action updatePageDisplay = () =>
+            {
+                txtPage.Text = currentPage.ToString();
+            };
+
+            saveCurrentPageAction = () =>
+            {
+                _database.SaveLastPage(book.Id, currentPage);
+            };
+
+            // The Tag returns the live page number, because the closure reads currentPage when
+            // called.
+            tabItem.Tag = new Func<int>(() => currentPage);
+            Action loadPage = () =>
+            {
+                string pageText = _database.GetUnicodePageContent(book.Id, currentPage);
+                setUnicodeText(pageText, activeHighlightQuery);
+                textBox.ScrollToVerticalOffset(0);
+
+                if (!isUnicodeOnlyBook)
+                {
+                    // Text pages and PDF pages are offset by startPdfPage. For example, with
+                    // startPdfPage 5, text page 10 renders PDF page 6 and text page 5 renders PDF
+                    // page 1.
+                    RenderPageById(currentPage - startPdfPage + 1);
+                }
+
+                _ = UpdateListByBookmarksAndNotes();
+
+                // The last page is saved on every load, so the saves on close, unload and
+                // deselection only repeat the latest value.
+                _database.SaveLastPage(book.Id, currentPage);
+            };
+
+            Action fitPageAction = () =>
+            {
+                Launcher.ResizeTab(panel, hwnd);
+            };
+
+            grid4.Tag = fitPageAction;
+
+            // Every 350 ms the PDF panel is re-fitted, but only while this tab is selected and the
+            // window is visible. The timer is stopped when the tab unloads.
+            var pageTracker = new System.Windows.Threading.DispatcherTimer();
+            pageTracker.Interval = TimeSpan.FromMilliseconds(350);
+            pageTracker.Tick += (s, ev) =>
+            {
+                if (DateTime.Now < ignoreTrackerUntil || hwnd == IntPtr.Zero) return;
+
+                if (DocumentTabControl.SelectedItem == tabItem && this.IsVisible)
+                {
+                    Launcher.ResizeTab(panel, hwnd);
+                }
+            };
+
+            pageTracker.Start();
+
+            tabItem.Loaded += (s, ev) =>
+            {
+                if (!isUnicodeOnlyBook)
+                {
+                    // The PDF is attached only once the tab is loaded and only for books that have
+                    // one.
+                    Launcher.Create(App.Library.GetCachedFilePath(finalPdfPath2), panel, hwnd);
+                }
+                updatePageDisplay();
+                loadPage();
+                _ = UpdateListByBookmarksAndNotes();
+
+                // Bring up the sidebars when the book opens
+                SidebarColumn.Width = new GridLength(380);
+                TocTabItem.Visibility = Visibility.Visible;
+                NotesTabItem.Visibility = Visibility.Visible;
+                BookmarksTabItem.Visibility = Visibility.Visible;
+
+                if (focusTab == "Notes")
+                    SidebarTabControl.SelectedItem = NotesTabItem;
+                else if (focusTab == "Bookmarks")
+                    SidebarTabControl.SelectedItem = BookmarksTabItem;
+                else
+                    SidebarTabControl.SelectedItem = TocTabItem;
+            };
+
+            tabItem.Unloaded += (s, ev) =>
+            {
+                saveCurrentPageAction?.Invoke();
+                pageTracker?.Stop();
+                Launcher.CloseTabCallback(panel, hwnd);
+            };
+
+            // This handler is on the shared TabControl, so it runs for every tab change, including
+            // changes to other tabs.
+            DocumentTabControl.SelectionChanged += (s, ev) =>
+            {
+                if (DocumentTabControl.SelectedItem == tabItem)
+                {
+                    Launcher.ResizeTab(panel, hwnd);
+                    updatePageDisplay();
+                    loadPage();
+                    _ = UpdateListByBookmarksAndNotes();
+
+                    // Bring up the Notes and TOC sidebars on selection
+                    SidebarColumn.Width = new GridLength(380);
+                    TocTabItem.Visibility = Visibility.Visible;
+                    NotesTabItem.Visibility = Visibility.Visible;
+                    BookmarksTabItem.Visibility = Visibility.Visible;
+                    // Re-selecting a tab always shows the TOC sidebar, regardless of the focusTab
+                    // the book was first opened with.
+                    SidebarTabControl.SelectedItem = TocTabItem;
+                }
+                else
+                {
+                    // Any selection other than this tab saves this tab's page.
+                    saveCurrentPageAction?.Invoke();
+                }
+            };
+
+            // Keyboard paging while the read-only text view or the tab has focus
+            tabItem.PreviewKeyDown += (s, ev) =>
+            {
+                // Don't hijack keys while typing or selecting text
+                if (ev.OriginalSource is TextBox || !textBox.IsReadOnly || Keyboard.Modifiers != ModifierKeys.None)
+                    return;
+
+                switch (ev.Key)
+                {
+                    // Right and PageDown go to the next page. Left and PageUp go to the previous
+                    // page.
+                    case Key.Right:
+                    case Key.PageDown:
+                        goNext();
+                        ev.Handled = true;
+                        break;
+                    case Key.Left:
+                    case Key.PageUp:
+                        goPrev();
+                        ev.Handled = true;
+                        break;
+                }
+            };
+
+            // Navigation Clicks
+            void goNext()
+            {
+                // The upper limit is a fixed 9999, not the book's page count.
+                if (currentPage < 9999)
+                {
+                    currentPage++;
+                    updatePageDisplay();
+                    loadPage();
+                    _ = UpdateListByBookmarksAndNotes();
+                }
+            }
+
+            void goPrev()
+            {
+                // Stepping back stops at startPdfPage, while typing a number in the page box can
+                // go as low as 1.
+                if (currentPage > startPdfPage)
+                {
+                    currentPage--;
+                    updatePageDisplay();
+                    loadPage();
+                    _ = UpdateListByBookmarksAndNotes();
+                }
+            }
+
+            btnNext.Click += (_, _) => goNext();
+            btnPrev.Click += (_, _) => goPrev();
+
+            // Manual Edit of Page Number
+            txtPage.KeyDown += (_, kev) =>
+            {
+                if (kev.Key == Key.Enter)
+                {
+                    if (int.TryParse(txtPage.Text, out int newPage))
+                    {
+                        // Non-numeric input is ignored. Numbers below 1 are raised to 1, and there
+                        // is no upper clamp.
+                        if (newPage < 1) newPage = 1;
+
+                        // For Unicode-only books, stay on the current page if the requested one has no text
+                        if (isUnicodeOnlyBook)
+                        {
+                            string newPageText = _database.GetUnicodePageContent(book.Id, newPage);
+                            if (string.IsNullOrWhiteSpace(newPageText))
+                            {
+                                MainSnackbar?.MessageQueue?.Enqueue($"صفحہ {newPage} ابھی تک ڈیٹا بیس میں شامل نہیں ہوا", null, null, null, false, true, TimeSpan.FromSeconds(2.5));
+                                return;
+                            }
+                        }
+
+                        currentPage = newPage;
+                        updatePageDisplay();
+                        loadPage();
+                        _ = UpdateListByBookmarksAndNotes();
+                    }
+                }
+            };
+
+            // Toggle editing the displayed Unicode text (Save then becomes available)
+            btnEdit.Click += (_, _) =>
+            {
+                // Save is enabled exactly while the text is editable. Editable text also turns off
+                // keyboard paging.
+                textBox.IsReadOnly = !textBox.IsReadOnly;
+                btnSave.IsEnabled = !textBox.IsReadOnly;
+            };
+
+            btnSave.Click += (_, _) =>
+            {
+                // When the update reports failure, the view stays editable so the text is not
+                // lost.
+                if (_database.UpdateUnicodePageContent(book.Id, currentPage, getUnicodeText()))
+                {
+                    textBox.IsReadOnly = true;
+                    btnSave.IsEnabled = false;
+                }
+            };
+
+            // Unicode font zoom
+            void applyZoom(double delta)
+            {
+                unicodeFontSize = Math.Max(10, unicodeFontSize + delta);
+                // The page is re-read from the database at the new size, so any unsaved edits in
+                // the view are replaced.
+                setUnicodeText(_database.GetUnicodePageContent(book.Id, currentPage), activeHighlightQuery);
+                textBox.Focus();
+            }
+
+            btnZoomIn.Click += (_, _) => applyZoom(+0.5);
+            btnZoomOut.Click += (_, _) => applyZoom(-0.5);
+
+            // Add Word / Docx file to current book TOC
+            btnAddWordFile.Click += (_, _) =>
+            {
+                Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog
+                {
+                    Title = "Word فائل منتخب کریں",
+                    Filter = "Word Documents (*.docx;*.doc)|*.docx;*.doc|All Files (*.*)|*.*",
+                    CheckFileExists = true
+                };
+                if (dlg.ShowDialog() == true)
+                {
+                    try
+                    {
+                        string sourceDocxPath = dlg.FileName;
+                        // The storage name falls back from the book's file path to its name, then
+                        // to "book".
+                        string storedFileName = BookTocHelper.StoreRelatedWordFile(sourceDocxPath, book.FilePath ?? book.Name ?? "book");
+
+                        string docTitle = System.IO.Path.GetFileNameWithoutExtension(sourceDocxPath);
+
+                        // The Word file is added as a top-level, non-folder leaf entry pointing at
+                        // page 1. Its title is the source file name without extension.
+                        string sql = "INSERT INTO toc (book_id, title, pageId, level, priority, isLastLevel, parent, master, is_folder, file_path) " +
+                                     "VALUES (@BookId, @Title, @PageId, @Level, @Priority, @IsLastLevel, @Parent, @Master, @IsFolder, @FilePath)";
+                        _database.Connection.Execute(sql, new
+                        {
+                            BookId = book.Id,
+                            Title = docTitle,
+                            PageId = 1,
+                            Level = 1,
+                            Priority = 0,
+                            IsLastLevel = 1,
+                            Parent = 0,
+                            Master = 0,
+                            IsFolder = 0,
+                            FilePath = storedFileName
+                        });
+
+                        MainSnackbar?.MessageQueue?.Enqueue($"ورڈ فائل «{docTitle}» فہرست میں شامل کر دی گئی ہے، تلاشل کر رہا ہے...", null, null, null, false, true, TimeSpan.FromSeconds(3));
+                        // The TOC is re-read after the insert so the new entry is included.
+                        var toc = _database.GetBookTOC(book.Id);
+                        OpenNewBookWord(book, toc);
+                        _ = UpdateListByBookmarksAndNotes();
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("ورڈ فائل شامل کرنے میں خرابی: " + ex.Message, "خرابی", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
+                }
+            };
+
+            // Unified font-settings / TOC-preview window
+            btnFontSettings.Click += (_, _) =>
+            {
+                string bookContent = _database.GetAllUnicodeBookContent(book.Id);
+                // The whole book's Unicode text is passed in. The window is modal, so the page
+                // reload below sees any changes it made.
+                var win = new UnicodePreviewWindow(_database, book.Id, bookContent) { Owner = this };
+                win.ShowDialog();
+                loadPage(); // refresh display after any unicode data changes
+                _ = UpdateListByBookmarksAndNotes();
+            };
+
+            // Navigation requested when the book is opened again while already open
+            grid3.Tag = new Action<int, string, bool>((page, query, sideBySide) =>
+            {
+                // A page of 0 or less keeps the current page, and an empty query keeps the
+                // previous highlight. Side-by-side is ignored for Unicode-only books, which
+                // already show only text.
+                if (page > 0) currentPage = page;
+                if (!string.IsNullOrEmpty(query)) activeHighlightQuery = query;
+                if (sideBySide && !isUnicodeOnlyBook)
+                {
+                    grid4.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                    grid4.ColumnDefinitions[1].Width = new GridLength(5);
+                    grid4.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                    stackPanel2.Visibility = Visibility.Visible;
+                }
+                updatePageDisplay();
+                loadPage();
+            });
+
+            // Focus is set at Loaded priority so the tab is in the visual tree and keyboard paging
+            // works immediately.
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(() => tabItem.Focus()));
+        }
+
+        private void BtnHome_Click(object sender, RoutedEventArgs e)
+        {
+            if (DocumentTabControl != null && HomeTab != null)
+            {
+                DocumentTabControl.SelectedItem = HomeTab;
+            }
+        }
+
+        private void BtnAuthors_Click(object sender, RoutedEventArgs e)
+        {
+            Views.AuthorsWindow authorsWin = new Views.AuthorsWindow(_database);
+            authorsWin.ShowDialog();
+        }
+
+        private void BtnGlobalAddBook_Click(object sender, RoutedEventArgs e)
+        {
+            var custom = new Views.AddBooksWindow(_database, new List<string>());
+            // The library list is reloaded only when the add-books dialog returns true.
+            if (custom.ShowDialog() == true)
+                LoadLibrary();
+        }
+    }
+}
