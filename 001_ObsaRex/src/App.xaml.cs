@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ObsaRex
+{
+    public partial class App : Application
+    {
+    }
+}
