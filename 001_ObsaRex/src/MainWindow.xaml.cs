@@ -305,7 +305,7 @@ namespace ObsaRex
                             {
                                 Name = bookNode.Name,
                                 BookData = null,
-                                Volumes = filteredVols,
+                                Volumes = new(filteredVols),
                                 IsDownloaded = filteredVols.Any(v => v.IsDownloaded)
                             };
                             matchingChildren.Add(newMultiVolNode);

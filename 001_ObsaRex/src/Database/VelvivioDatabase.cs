@@ -599,7 +599,7 @@ namespace ObsaRex.Database
             }
         }
 
-        public (int total, int favorites, int reading, int planToRead, int completed) GetShelfCounts()
+        public (int AllCount, int FavoriteCount, int ReadingCount, int PlanToReadCount, int CompletedCount) GetShelfCounts()
         {
             try
             {
@@ -1310,7 +1310,7 @@ namespace ObsaRex.Database
             return results;
         }
 
-        private static string BuildSearchSnippet(string content, string query)
+        internal static string BuildSearchSnippet(string content, string query)
         {
             if (string.IsNullOrEmpty(content)) return "";
             var words = query.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

@@ -10,12 +10,13 @@ public class BookNode : System.ComponentModel.INotifyPropertyChanged
 {
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
-    public string Title { get; set; } = "";
+    public string Name { get; set; } = "";
     public string? TabType { get; set; }
     public int? PageOffset { get; set; }
     public bool IsExpanded { get; set; }
     public bool IsSelected { get; set; }
     public ObservableCollection<BookNode> Volumes { get; set; } = [];
+    public bool IsMultiVolume => Volumes.Count > 0;
     public Book? BookData { get; set; }
     public bool Downloaded { get; set; }
     public int DownloadedVolumes { get; set; } = 1;
@@ -27,7 +28,7 @@ public class BookNode : System.ComponentModel.INotifyPropertyChanged
     /// </summary>
     public void NotifyPropertiesChanged()
     {
-        PropertyChanged?.Invoke(this, new(nameof(Title)));
+        PropertyChanged?.Invoke(this, new(nameof(Name)));
         PropertyChanged?.Invoke(this, new(nameof(Downloaded)));
         PropertyChanged?.Invoke(this, new(nameof(DownloadedVolumes)));
         PropertyChanged?.Invoke(this, new(nameof(TotalVolumes)));
@@ -46,7 +47,11 @@ public class BookNode : System.ComponentModel.INotifyPropertyChanged
     /// </summary>
     public bool IsDownloading => TotalVolumes is > 0 && IsMultiVolume && DownloadedVolumes > 0 && DownloadedVolumes < TotalVolumes;
 
-    public bool IsDownloaded => IsMultiVolume ? Downloaded : NeedsDownload == false;
+    public bool IsDownloaded
+    {
+        get => IsMultiVolume ? Downloaded : NeedsDownload == false;
+        set { Downloaded = value; if (BookData != null) BookData.Downloaded = value; NotifyPropertiesChanged(); }
+    }
 
     public bool CanAttemptDownload => Downloaded == false && BookData != null && NeedsDownload;
 

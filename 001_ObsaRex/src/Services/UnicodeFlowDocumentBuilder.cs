@@ -7,15 +7,6 @@ using System.Windows.Media;
 
 namespace ObsaRex.Services
 {
-    public class WordHeading
-    {
-        public string Title { get; set; } = "";
-
-        public int Level { get; set; } = 1;
-
-        public int WordPage { get; set; } = 1;
-    }
-
     public static class UnicodeFlowDocumentBuilder
     {
         /// <summary>

@@ -1,0 +1,34 @@
+using ObsaRex.Database;
+using ObsaRex.Models;
+
+namespace ObsaRex.Tests;
+
+/// <summary>
+/// A temp copy of the shipped Velvivio.db, opened as the app opens it.
+/// </summary>
+public sealed class TestLibrary : IDisposable
+{
+    public string Folder { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "obsarex-" + Guid.NewGuid().ToString("N"))).FullName;
+    public string DbPath { get; }
+    public VelvivioDatabase Database { get; }
+
+    public TestLibrary()
+    {
+        DbPath = Path.Combine(Folder, "Velvivio.db");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Velvivio.db"), DbPath);
+        Database = new VelvivioDatabase(DbPath);
+    }
+
+    public Book AddBook(string name, string author = "مصنف", int? folderId = null, string category = "فقہ", string path = "")
+    {
+        var book = new Book { Name = name, Author = author, Category = category, FolderId = folderId, Path = path };
+        book.Id = Database.AddBook(book);
+        return book;
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
