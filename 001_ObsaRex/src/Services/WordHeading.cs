@@ -7,5 +7,7 @@ namespace ObsaRex.Services
         public int Level { get; set; } = 1;
 
         public int WordPage { get; set; } = 1;
+
+        public string LevelLabel => $"H{Level}";
     }
 }

@@ -780,7 +780,7 @@ namespace ObsaRex.Views
             
             try
             {
-                using (var pageImg = _pdfDoc.Render(_currentPdfPage - 1, 900f, 1200f, true))
+                using (var pageImg = _pdfDoc.Render(_currentPdfPage - 1, 900, 1200, 96f, 96f, PdfRenderFlags.ForPrinting))
                 using (var ms = new MemoryStream())
                 {
                     pageImg.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
