@@ -4,15 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Interop;
-using ObsaRex.Common;
-using ObsaRex.Libraries.TextFormatters;
 using ObsaRex.Models;
 using ObsaRex.Services;
 using ObsaRex.Views;
-using ObsaRex.Views.Dialogs;
 
-using AppPage = ObsaRex.Views.Pages.AppPage;
-using BorderTab = ObsaRex.Views.Pages.BorderTab;
 using Clipboard = System.Windows.Clipboard;
 
 namespace ObsaRex;
@@ -30,7 +25,7 @@ public partial class MainWindow : Window
             // has volumes.
             if (node.BookData != null)
             {
-                await DownloadSingleBookAndOpenAsync(node.BookData);
+                await DownloadSingleBookAndOpenAsync(node.BookData, false);
             }
             else if (node.Volumes is { Count: > 0 })
             {

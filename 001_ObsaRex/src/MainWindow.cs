@@ -16,7 +16,6 @@ using MaterialDesignThemes.Wpf;
 using ObsaRex.Database;
 using ObsaRex.Models;
 using ObsaRex.Services;
-using ObsaRex.Utils;
 using ObsaRex.Views;
 
 namespace ObsaRex
@@ -229,39 +228,6 @@ namespace ObsaRex
                 Foreground = System.Windows.Media.Brushes.DimGray
             };
 
-            // Fetch the PDF's total page count in the background
-            _ = Task.Run(async () =>
-            {
-                if (!isUnicodeOnlyBook && !string.IsNullOrEmpty(finalPdfPath2))
-                {
-                    string pdfPath = App.Library.GetCachedFilePath(finalPdfPath2);
-                    if (pdfPath != null && System.IO.File.Exists(pdfPath))
-                    {
-                        try
-                        {
-                            using (var doc = PdfiumViewer.PdfDocument.Load(pdfPath))
-                            {
-                                // Pages before startPdfPage are not counted. For example, 300 PDF
-                                // pages with startPdfPage 5 gives "/ 296".
-                                int actualTotal = doc.PageCount - startPdfPage + 1;
-                                // The label belongs to the UI thread, so the update is marshalled
-                                // through the Dispatcher.
-                                await Dispatcher.InvokeAsync(() =>
-                                {
-                                    if (txtTotalPages != null)
-                                    {
-                                        txtTotalPages.Text = $"/ {actualTotal}";
-                                    }
-                                });
-                            }
-                        }
-                        catch
-                        {
-                        }
-                    }
-                }
-            });
-
             Button btnNext = new Button { Content = "اگلا صفحہ ▶" };
             ApplyPrimaryStyle(btnNext, null, null);
 
@@ -412,32 +378,9 @@ namespace ObsaRex
             // Deferred so the check runs after the RichTextBox has finished updating its selection
             // for this mouse-up.
             textBox.PreviewMouseLeftButtonUp += (_, _) => { Dispatcher.BeginInvoke(new Action(showSelectionPopupIfNeeded)); };
-            textBox.KeyUp += (_, e) =>
-            {
-                // Only key-ups with Shift held can have extended a keyboard selection, so other
-                // keys do not reopen the popup.
-                if (e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Shift))
-                    Dispatcher.BeginInvoke(new Action(showSelectionPopupIfNeeded));
-            };
-            textBox.SelectionChanged += (_, _) =>
-            {
-                // Only closes the popup here. Opening is left to the mouse-up and Shift key-up
-                // paths.
-                if (textBox.Selection.IsEmpty && selectionPopup.IsOpen)
-                    selectionPopup.IsOpen = false;
-            };
-
-            btnSearchInBook.Click += (_, _) =>
-            {
-                selectionPopup.IsOpen = false;
-                string sel = getSelectedCleanText();
-                if (sel.Length < 2) return;
-                var note = new Views.BookContentWindow(_database, book, sel, "نوٹس") { Owner = this };
-                note.Show();
-            };
 
             // Paragraphs set their own FontSize from this value, so it overrides the RichTextBox's
-            // 20. Zoom changes it in 0.5 steps with a floor of 10.
+            // 20. The A+ and A− buttons change it in steps of 2, between 14 and 40.
             double unicodeFontSize = 21.0;
             bool highlightHeadings = true;
             // Only non-folder TOC entries count. A paragraph becomes a heading only if its whole
@@ -450,91 +393,6 @@ namespace ObsaRex
 
             // Active search term to highlight
             string activeHighlightQuery = highlightQuery;
-
-            // Joins non-empty trimmed blocks with a blank line between them. This is the text that
-            // Save writes back to the database.
-            Func<string> getUnicodeText = () => textBox.Document?.Blocks?
-                .Select(b => new TextRange(b.ContentStart, b.ContentEnd).Text.Trim())
-                .Where(t => !string.IsNullOrWhiteSpace(t))
-                .Aggregate("", (a, t) => a != "" ? a + "\r\n\r\n" + t : t) ?? "";
-
-            Action<string, string> setUnicodeText = (text, highlight) =>
-            {
-                textBox.Document.Blocks.Clear();
-                if (!string.IsNullOrWhiteSpace(text))
-                {
-                    // Line endings are normalised first. Every non-blank line becomes its own
-                    // paragraph and blank lines are dropped, so spacing between paragraphs comes
-                    // only from the margins.
-                    string[] paragraphs = text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
-                    foreach (string para in paragraphs)
-                    {
-                        string trimmed = para.Trim();
-                        if (string.IsNullOrWhiteSpace(trimmed)) continue;
-
-                        var p = new Paragraph(new Run(trimmed))
-                        {
-                            Margin = new Thickness(0, 2, 0, 6),
-                            FlowDirection = System.Windows.FlowDirection.RightToLeft,
-                            TextAlignment = TextAlignment.Justify,
-                            FontSize = unicodeFontSize
-                        };
-
-                        // Headings that appear in the book's TOC
-                        if (highlightHeadings && tocTitles.Contains(trimmed))
-                        {
-                            p.Margin = new Thickness(0, 10, 0, 8);
-                            // Headings are 8 points larger than body text. At the default 21 they
-                            // render at 29.
-                            p.FontSize = unicodeFontSize + 8;
-                            p.FontWeight = System.Windows.FontWeights.Bold;
-                            p.Foreground = System.Windows.Media.Brushes.DarkSlateGray;
-                        }
-
-                        textBox.Document.Blocks.Add(p);
-                    }
-                }
-
-                // Highlighting runs after all blocks are added because it searches the built
-                // document.
-                if (!string.IsNullOrEmpty(highlight))
-                {
-                    HighlightTextInDocument(textBox, highlight);
-                }
-            };
-
-            // Bookmark the current page (shown while the selection popup is open)
-            btnBookmarkPage.Click += async (_, _) =>
-            {
-                selectionPopup.IsOpen = false;
-                // Toggles the bookmark on the page being shown at click time. When adding, the
-                // cleaned selection is stored with it and may be empty.
-                if (_database.IsPageBookmarked(book.Id, currentPage))
-                    _database.RemoveBookmark(book.Id, currentPage);
-                else
-                    _database.AddBookmark(book.Id, currentPage, getSelectedCleanText());
-
-                await UpdateListByBookmarksAndNotes();
-            };
-
-            // Open the selected text in a content-search window
-            btnSearchInToc.Click += (_, _) =>
-            {
-                selectionPopup.IsOpen = false;
-                string sel = getSelectedCleanText();
-                if (sel.Length < 2) return;
-                var note = new Views.BookContentWindow(_database, book, sel, "فہرست") { Owner = this };
-                note.Show();
-            };
-
-            btnSearchInTags.Click += (_, _) =>
-            {
-                selectionPopup.IsOpen = false;
-                string sel = getSelectedCleanText();
-                if (sel.Length < 2) return;
-                var note = new Views.BookContentWindow(_database, book, sel, "سرچ") { Owner = this };
-                note.Show();
-            };
 
             // ── Left panel: display-only page viewer ────────────────────
             Border panel1Border = new Border
@@ -560,10 +418,6 @@ namespace ObsaRex
             System.Windows.Forms.Panel panel = new System.Windows.Forms.Panel();
 
             embedHost.Child = panel;
-            // Every resize of the host panel passes the panel and its handle to
-            // Launcher.ResizeTab.
-            panel.Resize += (_, _) => { Launcher.ResizeTab(panel, panel.Handle); };
-
             Grid.SetColumn(embedHost, 2);
             grid4.Children.Add(embedHost);
 
@@ -623,78 +477,87 @@ namespace ObsaRex
             }
 
             // Reading Handle creates the Windows Forms window handle if it does not yet exist. The
-            // same value is reused by every later Launcher call for this tab.
+            // same value is reused by every later viewer call for this tab.
             IntPtr hwnd = panel.Handle;
 
-            DateTime ignoreTrackerUntil = DateTime.MinValue;
-            Action updatePageDisplay = () =>
-            {
-                txtPage.Text = currentPage.ToString();
-            };
-
-            saveCurrentPageAction = () =>
-            {
-                _database.SaveLastPage(book.Id, currentPage);
-            };
-
-            // The Tag returns the live page number, because the closure reads currentPage when
-            // called.
-            tabItem.Tag = new Func<int>(() => currentPage);
-            Action loadPage = () =>
-            {
-                string pageText = _database.GetUnicodePageContent(book.Id, currentPage);
-                setUnicodeText(pageText, activeHighlightQuery);
-                textBox.ScrollToVerticalOffset(0);
-
-                if (!isUnicodeOnlyBook)
-                {
-                    // Text pages and PDF pages are offset by startPdfPage. For example, with
-                    // startPdfPage 5, text page 10 renders PDF page 6 and text page 5 renders PDF
-                    // page 1.
-                    RenderPageById(currentPage - startPdfPage + 1);
-                }
-
-                _ = UpdateListByBookmarksAndNotes();
-
-                // The last page is saved on every load, so the saves on close, unload and
-                // deselection only repeat the latest value.
-                _database.SaveLastPage(book.Id, currentPage);
-            };
-
-            Action fitPageAction = () =>
-            {
-                Launcher.ResizeTab(panel, hwnd);
-            };
-
-            grid4.Tag = fitPageAction;
-
-            // Every 350 ms the PDF panel is re-fitted, but only while this tab is selected and the
-            // window is visible. The timer is stopped when the tab unloads.
+            // Every 350 ms the viewer's page is read back, while this tab is selected; the session
+            // starts and stops the timer.
             var pageTracker = new System.Windows.Threading.DispatcherTimer();
             pageTracker.Interval = TimeSpan.FromMilliseconds(350);
-            pageTracker.Tick += (s, ev) =>
+
+            // The page state and the reader's handlers live in a BookReaderSession.
+            var session = new BookReaderSession
             {
-                if (DateTime.Now < ignoreTrackerUntil || hwnd == IntPtr.Zero) return;
-
-                if (DocumentTabControl.SelectedItem == tabItem && this.IsVisible)
-                {
-                    Launcher.ResizeTab(panel, hwnd);
-                }
+                nw = this,
+                book = book,
+                currentPage = currentPage,
+                startPdfPage = startPdfPage,
+                totalBookPages = totalBookPages,
+                finalPdfPath = finalPdfPath2,
+                isUnicodeOnlyBook = isUnicodeOnlyBook,
+                tabItem2 = tabItem,
+                grid3 = grid3,
+                grid4 = grid4,
+                stackPanel2 = stackPanel2,
+                txtPage = txtPage,
+                txtTotalPages = txtTotalPages,
+                btnEdit = btnEdit,
+                btnSave = btnSave,
+                textBox = textBox,
+                readerPalette = readerPalette,
+                selectionPopup = selectionPopup,
+                getSelectedCleanText = getSelectedCleanText,
+                showSelectionPopupIfNeeded = showSelectionPopupIfNeeded,
+                unicodeFontSize = unicodeFontSize,
+                highlightHeadings = highlightHeadings,
+                tocTitles = tocTitles,
+                activeHighlightQuery = activeHighlightQuery,
+                panel = panel,
+                hwnd = hwnd,
+                pageTracker = pageTracker
             };
+            Action updatePageDisplay = session.UpdatePageDisplay;
+            Action loadPage = session.LoadPage;
+            saveCurrentPageAction = session.SaveCurrentPage;
 
-            pageTracker.Start();
+            // The Tag returns the live page number, synced from the viewer first. Window_Closing,
+            // the tab switch and new notes and bookmarks read it.
+            tabItem.Tag = new Func<int>(session.GetCurrentPage);
+            // The view toggles re-fit the PDF panel through this.
+            grid4.Tag = new Action(session.FitPage);
+            // Navigation requested when the book is opened again while already open
+            grid3.Tag = new Action<int, string, bool>(session.NavigateTo);
+
+            textBox.KeyUp += session.OnReaderKeyUp;
+            textBox.SelectionChanged += session.OnTextSelectionChanged;
+            btnSearchInBook.Click += session.OnAddNoteClick;
+            btnBookmarkPage.Click += session.OnAddBookmarkClick;
+            btnSearchInToc.Click += session.OnAddTocItemClick;
+            btnSearchInTags.Click += session.OnManageTagsClick;
+            panel.Resize += session.OnPanelResize;
+            pageTracker.Tick += session.OnPageTrackerTick;
+            tabItem.Loaded += session.OnReaderLoaded;
+            tabItem.Unloaded += session.OnReaderUnloaded;
+            tabItem.KeyDown += session.OnReaderKeyDown;
+            // Keyboard paging while the read-only text view or the tab has focus
+            tabItem.PreviewKeyDown += session.OnReaderPreviewKeyDown;
+            DocumentTabControl.SelectionChanged += session.OnDocumentTabSelectionChanged;
+            btnNext.Click += session.OnNextPageClick;
+            btnPrev.Click += session.OnPreviousPageClick;
+            txtPage.KeyDown += session.OnPageBoxKeyDown;
+            btnEdit.Click += session.OnEditClick;
+            btnSave.Click += session.OnSaveClick;
+            btnZoomIn.Click += session.OnFontPlusClick;
+            btnZoomOut.Click += session.OnFontMinusClick;
+            btnAddWordFile.Click += session.OnImportWordClick;
+            btnFontSettings.Click += session.OnRealignUnicodeClick;
+            // Fetch the PDF's total page count in the background
+            _ = session.LoadPdfInfoAsync();
 
             tabItem.Loaded += (s, ev) =>
             {
-                if (!isUnicodeOnlyBook)
-                {
-                    // The PDF is attached only once the tab is loaded and only for books that have
-                    // one.
-                    Launcher.Create(App.Library.GetCachedFilePath(finalPdfPath2), panel, hwnd);
-                }
                 updatePageDisplay();
                 loadPage();
-                _ = UpdateListByBookmarksAndNotes();
 
                 // Bring up the sidebars when the book opens
                 SidebarColumn.Width = new GridLength(380);
@@ -709,238 +572,6 @@ namespace ObsaRex
                 else
                     SidebarTabControl.SelectedItem = TocTabItem;
             };
-
-            tabItem.Unloaded += (s, ev) =>
-            {
-                saveCurrentPageAction?.Invoke();
-                pageTracker?.Stop();
-                Launcher.CloseTabCallback(panel, hwnd);
-            };
-
-            // This handler is on the shared TabControl, so it runs for every tab change, including
-            // changes to other tabs.
-            DocumentTabControl.SelectionChanged += (s, ev) =>
-            {
-                if (DocumentTabControl.SelectedItem == tabItem)
-                {
-                    Launcher.ResizeTab(panel, hwnd);
-                    updatePageDisplay();
-                    loadPage();
-                    _ = UpdateListByBookmarksAndNotes();
-
-                    // Bring up the Notes and TOC sidebars on selection
-                    SidebarColumn.Width = new GridLength(380);
-                    TocTabItem.Visibility = Visibility.Visible;
-                    NotesTabItem.Visibility = Visibility.Visible;
-                    BookmarksTabItem.Visibility = Visibility.Visible;
-                    // Re-selecting a tab always shows the TOC sidebar, regardless of the focusTab
-                    // the book was first opened with.
-                    SidebarTabControl.SelectedItem = TocTabItem;
-                }
-                else
-                {
-                    // Any selection other than this tab saves this tab's page.
-                    saveCurrentPageAction?.Invoke();
-                }
-            };
-
-            // Keyboard paging while the read-only text view or the tab has focus
-            tabItem.PreviewKeyDown += (s, ev) =>
-            {
-                // Don't hijack keys while typing or selecting text
-                if (ev.OriginalSource is TextBox || !textBox.IsReadOnly || Keyboard.Modifiers != ModifierKeys.None)
-                    return;
-
-                switch (ev.Key)
-                {
-                    // Right and PageDown go to the next page. Left and PageUp go to the previous
-                    // page.
-                    case Key.Right:
-                    case Key.PageDown:
-                        goNext();
-                        ev.Handled = true;
-                        break;
-                    case Key.Left:
-                    case Key.PageUp:
-                        goPrev();
-                        ev.Handled = true;
-                        break;
-                }
-            };
-
-            // Navigation Clicks
-            void goNext()
-            {
-                // The upper limit is a fixed 9999, not the book's page count.
-                if (currentPage < 9999)
-                {
-                    currentPage++;
-                    updatePageDisplay();
-                    loadPage();
-                    _ = UpdateListByBookmarksAndNotes();
-                }
-            }
-
-            void goPrev()
-            {
-                // Stepping back stops at startPdfPage, while typing a number in the page box can
-                // go as low as 1.
-                if (currentPage > startPdfPage)
-                {
-                    currentPage--;
-                    updatePageDisplay();
-                    loadPage();
-                    _ = UpdateListByBookmarksAndNotes();
-                }
-            }
-
-            btnNext.Click += (_, _) => goNext();
-            btnPrev.Click += (_, _) => goPrev();
-
-            // Manual Edit of Page Number
-            txtPage.KeyDown += (_, kev) =>
-            {
-                if (kev.Key == Key.Enter)
-                {
-                    if (int.TryParse(txtPage.Text, out int newPage))
-                    {
-                        // Non-numeric input is ignored. Numbers below 1 are raised to 1, and there
-                        // is no upper clamp.
-                        if (newPage < 1) newPage = 1;
-
-                        // For Unicode-only books, stay on the current page if the requested one has no text
-                        if (isUnicodeOnlyBook)
-                        {
-                            string newPageText = _database.GetUnicodePageContent(book.Id, newPage);
-                            if (string.IsNullOrWhiteSpace(newPageText))
-                            {
-                                MainSnackbar?.MessageQueue?.Enqueue($"صفحہ {newPage} ابھی تک ڈیٹا بیس میں شامل نہیں ہوا", null, null, null, false, true, TimeSpan.FromSeconds(2.5));
-                                return;
-                            }
-                        }
-
-                        currentPage = newPage;
-                        updatePageDisplay();
-                        loadPage();
-                        _ = UpdateListByBookmarksAndNotes();
-                    }
-                }
-            };
-
-            // Toggle editing the displayed Unicode text (Save then becomes available)
-            btnEdit.Click += (_, _) =>
-            {
-                // Save is enabled exactly while the text is editable. Editable text also turns off
-                // keyboard paging.
-                textBox.IsReadOnly = !textBox.IsReadOnly;
-                btnSave.IsEnabled = !textBox.IsReadOnly;
-            };
-
-            btnSave.Click += (_, _) =>
-            {
-                // When the update reports failure, the view stays editable so the text is not
-                // lost.
-                if (_database.UpdateUnicodePageContent(book.Id, currentPage, getUnicodeText()))
-                {
-                    textBox.IsReadOnly = true;
-                    btnSave.IsEnabled = false;
-                }
-            };
-
-            // Unicode font zoom
-            void applyZoom(double delta)
-            {
-                unicodeFontSize = Math.Max(10, unicodeFontSize + delta);
-                // The page is re-read from the database at the new size, so any unsaved edits in
-                // the view are replaced.
-                setUnicodeText(_database.GetUnicodePageContent(book.Id, currentPage), activeHighlightQuery);
-                textBox.Focus();
-            }
-
-            btnZoomIn.Click += (_, _) => applyZoom(+0.5);
-            btnZoomOut.Click += (_, _) => applyZoom(-0.5);
-
-            // Add Word / Docx file to current book TOC
-            btnAddWordFile.Click += (_, _) =>
-            {
-                Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog
-                {
-                    Title = "Word فائل منتخب کریں",
-                    Filter = "Word Documents (*.docx;*.doc)|*.docx;*.doc|All Files (*.*)|*.*",
-                    CheckFileExists = true
-                };
-                if (dlg.ShowDialog() == true)
-                {
-                    try
-                    {
-                        string sourceDocxPath = dlg.FileName;
-                        // The storage name falls back from the book's file path to its name, then
-                        // to "book".
-                        string storedFileName = BookTocHelper.StoreRelatedWordFile(sourceDocxPath, book.FilePath ?? book.Name ?? "book");
-
-                        string docTitle = System.IO.Path.GetFileNameWithoutExtension(sourceDocxPath);
-
-                        // The Word file is added as a top-level, non-folder leaf entry pointing at
-                        // page 1. Its title is the source file name without extension.
-                        string sql = "INSERT INTO toc (book_id, title, pageId, level, priority, isLastLevel, parent, master, is_folder, file_path) " +
-                                     "VALUES (@BookId, @Title, @PageId, @Level, @Priority, @IsLastLevel, @Parent, @Master, @IsFolder, @FilePath)";
-                        _database.Connection.Execute(sql, new
-                        {
-                            BookId = book.Id,
-                            Title = docTitle,
-                            PageId = 1,
-                            Level = 1,
-                            Priority = 0,
-                            IsLastLevel = 1,
-                            Parent = 0,
-                            Master = 0,
-                            IsFolder = 0,
-                            FilePath = storedFileName
-                        });
-
-                        MainSnackbar?.MessageQueue?.Enqueue($"ورڈ فائل «{docTitle}» فہرست میں شامل کر دی گئی ہے، تلاشل کر رہا ہے...", null, null, null, false, true, TimeSpan.FromSeconds(3));
-                        // The TOC is re-read after the insert so the new entry is included.
-                        var toc = _database.GetBookTOC(book.Id);
-                        OpenNewBookWord(book, toc);
-                        _ = UpdateListByBookmarksAndNotes();
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show("ورڈ فائل شامل کرنے میں خرابی: " + ex.Message, "خرابی", MessageBoxButton.OK, MessageBoxImage.Error);
-                    }
-                }
-            };
-
-            // Unified font-settings / TOC-preview window
-            btnFontSettings.Click += (_, _) =>
-            {
-                string bookContent = _database.GetAllUnicodeBookContent(book.Id);
-                // The whole book's Unicode text is passed in. The window is modal, so the page
-                // reload below sees any changes it made.
-                var win = new UnicodePreviewWindow(_database, book.Id, bookContent) { Owner = this };
-                win.ShowDialog();
-                loadPage(); // refresh display after any unicode data changes
-                _ = UpdateListByBookmarksAndNotes();
-            };
-
-            // Navigation requested when the book is opened again while already open
-            grid3.Tag = new Action<int, string, bool>((page, query, sideBySide) =>
-            {
-                // A page of 0 or less keeps the current page, and an empty query keeps the
-                // previous highlight. Side-by-side is ignored for Unicode-only books, which
-                // already show only text.
-                if (page > 0) currentPage = page;
-                if (!string.IsNullOrEmpty(query)) activeHighlightQuery = query;
-                if (sideBySide && !isUnicodeOnlyBook)
-                {
-                    grid4.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
-                    grid4.ColumnDefinitions[1].Width = new GridLength(5);
-                    grid4.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
-                    stackPanel2.Visibility = Visibility.Visible;
-                }
-                updatePageDisplay();
-                loadPage();
-            });
 
             // Focus is set at Loaded priority so the tab is in the visual tree and keyboard paging
             // works immediately.

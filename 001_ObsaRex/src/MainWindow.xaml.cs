@@ -13,7 +13,6 @@ using ObsaRex.Database;
 using ObsaRex.Models;
 using ObsaRex.Services;
 using ObsaRex.Views;
-using ObsaRex.Dialogs;
 using PdfiumViewer;
 
 namespace ObsaRex

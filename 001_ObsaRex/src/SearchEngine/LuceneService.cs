@@ -144,6 +144,6 @@ namespace ObsaRex.SearchEngine
         }
 
         private static Analyzer CreateAnalyzer(bool light10) =>
-            light10 ? new ArabicAnalyzer(Version) : new StandardAnalyzer(Version, CharArraySet.EMPTY_SET);
+            light10 ? new ArabicAnalyzer(Version) : new StandardAnalyzer(Version, CharArraySet.Empty);
     }
 }
