@@ -380,6 +380,57 @@ namespace ObsaRex
             }
         }
 
+        private void MenuBulkEditBooks_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is MenuItem menuItem) || !(menuItem.Tag is CategoryNode catNode))
+            {
+                return;
+            }
+
+            var books = new List<Book>();
+            CollectBooks(catNode, books);
+            var win = new BulkEditBooksWindow(catNode.Name, books) { Owner = this };
+            if (win.ShowDialog() == true)
+            {
+                foreach (var book in win.EditedBooks)
+                {
+                    _database.UpdateBookMetadata(book.Id, book.Name, book.Author, book.Publisher);
+                }
+                LoadLibrary();
+            }
+        }
+
+        private void MenuRenameFolder_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is MenuItem menuItem) || !(menuItem.Tag is CategoryNode catNode))
+            {
+                return;
+            }
+
+            var dialog = new InputDialog("فولڈر کا نیا نام:", catNode.Name) { Owner = this };
+            if (dialog.ShowDialog() == true)
+            {
+                _database.RenameFolder(catNode.Id, dialog.InputText);
+                LoadLibrary();
+            }
+        }
+
+        private void MenuDeleteFolder_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is MenuItem menuItem) || !(menuItem.Tag is CategoryNode catNode))
+            {
+                return;
+            }
+
+            var res = MessageBox.Show($"کیا آپ واقعی فولڈر '{catNode.Name}' کو اس کی تمام کتب سمیت حذف کرنا چاہتے ہیں؟", "تصدیق", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            if (res == MessageBoxResult.Yes)
+            {
+                // A category node without a folder row (id 0) is deleted by its name.
+                _database.DeleteFolder(catNode.Id, catNode.Name);
+                LoadLibrary();
+            }
+        }
+
         private void MenuMoveFolderUp_Click(object sender, RoutedEventArgs e)
         {
             MoveFolderRelative(sender, -1);

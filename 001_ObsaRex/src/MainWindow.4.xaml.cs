@@ -717,6 +717,23 @@ namespace ObsaRex
             }
         }
 
+        private void BtnViewNote_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is Button button) || !(button.Tag is Note note)) return;
+
+            // The press also reached the list's single-click navigation; the popup takes its place.
+            _noteClickTimer?.Stop();
+            _pendingClickNote = null;
+
+            var popup = new NotePopupWindow(note) { Owner = this };
+            popup.ShowDialog();
+            if (popup.NeedsUpdate)
+            {
+                _database.UpdateNote(popup.CurrentNote);
+                LoadSidebarNotes(note.BookId);
+            }
+        }
+
         private void CreateNoteForCurrentPage()
         {
             var activeBook = GetCurrentActiveBook();

@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using ObsaRex.Database;
 using ObsaRex.Models;
 using ObsaRex.Services;
+using ObsaRex.Views;
 
 namespace ObsaRex
 {
@@ -42,6 +43,18 @@ namespace ObsaRex
             LoadLibrary();
             LoadHomeScreenData();
             _ = CheckForAppUpdateAsync();
+
+            // Until a PDF folder is chosen, each start offers to open the settings for it.
+            if (string.IsNullOrWhiteSpace(_database.GetSetting("PdfFolderPath")))
+            {
+                ContentRendered += (s, e) =>
+                {
+                    if (new PdfFolderPromptWindow { Owner = this }.ShowDialog() == true)
+                    {
+                        BtnSettings_Click(this, new RoutedEventArgs());
+                    }
+                };
+            }
         }
 
         private void ShowMainSnackbar(string message)

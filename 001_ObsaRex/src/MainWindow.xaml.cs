@@ -75,6 +75,63 @@ namespace ObsaRex
             }
         }
 
+        private void MenuEditBook_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is System.Windows.Controls.MenuItem menuItem && menuItem.Tag is BookNode node && node.BookData != null)
+            {
+                var win = new EditBookWindow(node.BookData.Name, node.BookData.Author, node.BookData.Publisher) { Owner = this };
+                if (win.ShowDialog() == true)
+                {
+                    _database.UpdateBookMetadata(node.BookData.Id, win.BookName, win.Author, win.Publisher);
+                    LoadLibrary();
+                }
+            }
+        }
+
+        private void MenuDeleteBook_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is System.Windows.Controls.MenuItem menuItem && menuItem.Tag is BookNode node && node.BookData != null)
+            {
+                var res = MessageBox.Show($"کیا آپ واقعی کتاب '{node.BookData.Name}' کو مکتبہ سے حذف کرنا چاہتے ہیں؟", "تصدیق", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (res == MessageBoxResult.Yes)
+                {
+                    _database.DeleteBook(node.BookData.Id);
+                    LoadLibrary();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A home card opens its book at the page it was last read on.
+        /// </summary>
+        private void HomeBookCard_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is System.Windows.Controls.Button { Tag: RecentBook recent })
+            {
+                OpenBookInTab(FindBookById(recent.BookId) ?? recent.ToBook(), recent.LastPage);
+            }
+            else if (sender is System.Windows.Controls.Button { Tag: BookShelfItem shelfItem })
+            {
+                OpenBookInTab(FindBookById(shelfItem.BookId) ?? shelfItem.ToBook(), shelfItem.LastPage);
+            }
+        }
+
+        private void BtnAllRecentBooks_Click(object sender, RoutedEventArgs e)
+        {
+            var win = new RecentBooksWindow(_database) { Owner = this };
+            win.OnOpenBook = (book, page) => OpenBookInTab(FindBookById(book.Id) ?? book, page);
+            win.ShowDialog();
+            LoadHomeScreenData();
+        }
+
+        private void BtnShelf_Click(object sender, RoutedEventArgs e)
+        {
+            var win = new FavoritesWindow(_database) { Owner = this };
+            win.OnOpenBook = (book, page) => OpenBookInTab(FindBookById(book.Id) ?? book, page);
+            win.ShowDialog();
+            LoadHomeScreenData();
+        }
+
         public void LoadHomeScreenData()
         {
             try

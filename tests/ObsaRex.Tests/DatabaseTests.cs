@@ -260,6 +260,54 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void DeletedFolderTakesItsSubfoldersAndBooks()
+    {
+        Db.CreateFolder("الف");
+        int a = Db.GetFolderIdByName("الف")!.Value;
+        Db.CreateFolder("ب", a);
+        var book = _lib.AddBook("کتاب", folderId: Db.GetFolderIdByName("ب", "الف"));
+        Db.SaveBookPageText(book.Id, 1, "متن");
+
+        Db.DeleteFolder(a);
+
+        Assert.Empty(Db.GetLibraryFolders());
+        Assert.Null(Db.GetBookById(book.Id));
+        Assert.DoesNotContain(book.Id, Db.GetBookIdsWithUnicode());
+
+        // A category shown without a folder row (id 0) is deleted by its name.
+        var loose = _lib.AddBook("کھلی", category: "متفرق");
+        var kept = _lib.AddBook("باقی", category: "دیگر");
+        Db.DeleteFolder(0, "متفرق");
+        Assert.Null(Db.GetBookById(loose.Id));
+        Assert.NotNull(Db.GetBookById(kept.Id));
+    }
+
+    [Fact]
+    public void BookMetadataIsUpdatedAndADeletedBookDropsItsPages()
+    {
+        var book = _lib.AddBook("پرانا");
+        Db.SaveBookPageText(book.Id, 1, "متن");
+
+        Db.UpdateBookMetadata(book.Id, "نیا", "مصنف", "ناشر");
+        var updated = Db.GetBookById(book.Id);
+        Assert.Equal(("نیا", "مصنف", "ناشر"), (updated.Name, updated.Author, updated.Publisher));
+
+        Db.DeleteBook(book.Id);
+        Assert.Null(Db.GetBookById(book.Id));
+        Assert.DoesNotContain(book.Id, Db.GetBookIdsWithUnicode());
+    }
+
+    [Fact]
+    public void RenamedFolderKeepsItsPlace()
+    {
+        Db.CreateFolder("پرانا");
+        int id = Db.GetFolderIdByName("پرانا")!.Value;
+        Db.RenameFolder(id, "نیا");
+        Assert.Equal(id, Db.GetFolderIdByName("نیا"));
+        Assert.Null(Db.GetFolderIdByName("پرانا"));
+    }
+
+    [Fact]
     public void PdfIsFoundInThePdfFolderAndTheBookIsRelinked()
     {
         string pdfFolder = Directory.CreateDirectory(Path.Combine(_lib.Folder, "PDF", "فقہ")).FullName;
