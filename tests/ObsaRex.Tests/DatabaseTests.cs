@@ -7,6 +7,7 @@ namespace ObsaRex.Tests;
 /// <summary>
 /// The library jobs that VelvivioDatabase serves, each on a fresh copy of the shipped database.
 /// </summary>
+[Collection(nameof(PdfFolderTests))]
 public sealed class DatabaseTests : IDisposable
 {
     private readonly TestLibrary _lib = new();

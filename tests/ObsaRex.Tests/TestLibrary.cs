@@ -1,5 +1,6 @@
 using ObsaRex.Database;
 using ObsaRex.Models;
+using Xunit;
 
 namespace ObsaRex.Tests;
 
@@ -32,3 +33,10 @@ public sealed class TestLibrary : IDisposable
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
+
+/// <summary>
+/// PdfPathHelper caches one PDF folder for the whole process, so the tests that look up PDFs in
+/// their own folders take turns.
+/// </summary>
+[CollectionDefinition(nameof(PdfFolderTests))]
+public sealed class PdfFolderTests;

@@ -63,12 +63,12 @@ public static class CloudflareLibraryService
     private static bool? _preferIdNaming;
 
     /// <summary>
-    /// Base URL for remote PDF library (always the Cloudflare library site).
+    /// Base URL for remote PDF library: the CloudLibraryBaseUrl setting, else the Cloudflare library site.
     /// </summary>
     public static string GetBaseUrl(VelvivioDatabase database)
     {
-        _ = database;
-        return DefaultBaseUrl;
+        var fromSettings = database?.GetSetting("CloudLibraryBaseUrl");
+        return string.IsNullOrWhiteSpace(fromSettings) ? DefaultBaseUrl : fromSettings.Trim();
     }
 
     public static List<string> GetCandidateUrls(Book book, string baseUrl)
