@@ -68,8 +68,9 @@ public sealed class SearchTests : IDisposable
         _lib.Database.SaveBookPageText(book.Id, 1, "الكتاب");
         new LuceneService { UseLight10 = false }.BuildIndex(_lib.DbPath, null);
 
-        // A service left on its default searches as the index was built.
+        // A service left on its default searches and updates as the index was built.
         var service = new LuceneService();
+        service.IndexSingleBook(_lib.DbPath, book.Id);
         Assert.Empty(service.Search("کتاب", new List<Book> { book }, 10));
         Assert.Single(service.Search("الکتاب", new List<Book> { book }, 10));
     }
