@@ -516,8 +516,6 @@ namespace ObsaRex
                 hwnd = hwnd,
                 pageTracker = pageTracker
             };
-            Action updatePageDisplay = session.UpdatePageDisplay;
-            Action loadPage = session.LoadPage;
             saveCurrentPageAction = session.SaveCurrentPage;
 
             // The Tag returns the live page number, synced from the viewer first. Window_Closing,
@@ -556,8 +554,7 @@ namespace ObsaRex
 
             tabItem.Loaded += (s, ev) =>
             {
-                updatePageDisplay();
-                loadPage();
+                session.LoadPage();
 
                 // Bring up the sidebars when the book opens
                 SidebarColumn.Width = new GridLength(380);
