@@ -195,6 +195,19 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void OnlyBooksWithAStoredPageCountAsHavingText()
+    {
+        var empty = _lib.AddBook("خالی");
+        var stored = _lib.AddBook("متن والی");
+        Db.SaveBookPageText(stored.Id, 1, "متن");
+
+        var withText = Db.GetBookIdsWithUnicode();
+
+        Assert.DoesNotContain(empty.Id, withText);
+        Assert.Contains(stored.Id, withText);
+    }
+
+    [Fact]
     public void SearchHistoryAndSavedSearchesRoundTrip()
     {
         var book = _lib.AddBook("کتاب");

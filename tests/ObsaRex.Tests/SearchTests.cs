@@ -45,8 +45,8 @@ public sealed class SearchTests : IDisposable
         var progress = new List<(int, int, string)>();
         service.BuildIndex(_lib.DbPath, (current, total, name) => progress.Add((current, total, name)));
         Assert.True(service.IndexExists());
-        Assert.Equal(new[] { 1, 2, 3, 4, 5 }, progress.Select(p => p.Item1));
-        Assert.Equal((5, 5, "کتاب"), progress[^1]);
+        // Books with no stored page are left out.
+        Assert.Equal((1, 1, "کتاب"), Assert.Single(progress));
 
         var books = new List<Book> { book };
         // Light-10 strips the article, and ك is read as ک.

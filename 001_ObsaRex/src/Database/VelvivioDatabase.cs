@@ -938,14 +938,15 @@ namespace ObsaRex.Database
             try
             {
                 // Only names of the form B plus an integer count, so BookShelves, BookTOC and
-                // similar tables matched by LIKE are skipped by TryParse.
+                // similar tables matched by LIKE are skipped by TryParse; an empty page table holds no text.
                 var tables = connection.Query<string>("SELECT name FROM sqlite_master WHERE type='table' AND name LIKE 'B%'");
                 foreach (var table in tables)
                 {
                     if (table.Length >= 2)
                     {
                         string idPart = table.Substring(1);
-                        if (int.TryParse(idPart, out int id))
+                        if (int.TryParse(idPart, out int id)
+                            && connection.ExecuteScalar<long>($"SELECT EXISTS(SELECT 1 FROM B{id})") == 1)
                         {
                             result.Add(id);
                         }

@@ -145,6 +145,7 @@ public static class AppUpdateService
             totalRead += read;
             progress?.Report((totalRead, totalBytes));
         }
+        await localStream.DisposeAsync();
 
         if (File.Exists(targetPath))
         {

@@ -197,6 +197,7 @@ public static class CloudflareLibraryService
                     totalRead += read;
                     progress?.Report((totalRead, totalBytes));
                 }
+                await localStream.DisposeAsync();
 
                 if (File.Exists(destPath))
                     File.Delete(destPath);
