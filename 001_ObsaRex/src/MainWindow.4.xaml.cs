@@ -501,7 +501,7 @@ namespace ObsaRex
                         // This exchanges the two stored SortOrder values. For example, 3 and 4
                         // become 4 and 3. If both values are equal, the stored order does not
                         // change.
-                        _database.SwapTocItemOrder(node.ItemData.Id, swapNode.ItemData.SortOrder, swapNode.ItemData.Id, node.ItemData.SortOrder);
+                        _database.SwapTocItemOrder(node.ItemData.Id, node.ItemData.SortOrder, swapNode.ItemData.Id, swapNode.ItemData.SortOrder);
                         
                         RefreshGlobalToc();
                     }

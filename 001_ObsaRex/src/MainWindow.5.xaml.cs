@@ -156,7 +156,7 @@ namespace ObsaRex
             internal void OnManageTagsClick(object sender, RoutedEventArgs e)
             {
                 selectionPopup.IsOpen = false;
-                new TagManagerWindow(nw._database) { Owner = nw }.ShowDialog();
+                nw.BtnGlobalTags_Click(sender, e);
             }
 
             internal void OnPanelResize(object sender, EventArgs e)

@@ -704,6 +704,7 @@ public partial class SettingsWindow : Window
                 }
             }
 
+            PlaceInLibraryFolder(book);
             int newBookId = _database.AddBook(book);
 
             if (pkg.BooksToc.ContainsKey(oldId) && pkg.BooksToc[oldId] != null && pkg.BooksToc[oldId].Count > 0)
@@ -735,6 +736,27 @@ public partial class SettingsWindow : Window
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Package folder ids don't hold in this library, so an imported book goes into this library's
+    /// folder named by its Category and then its Parent, each found or created as AddBooksWindow does.
+    /// </summary>
+    private void PlaceInLibraryFolder(Book book)
+    {
+        int? parentId = null;
+        foreach (var name in new[] { book.Category, book.Parent })
+        {
+            if (string.IsNullOrEmpty(name)) continue;
+            int? folderId = _database.GetFolderIdByParentId(name, parentId);
+            if (folderId == null)
+            {
+                _database.CreateFolder(name, parentId);
+                folderId = _database.GetFolderIdByParentId(name, parentId);
+            }
+            parentId = folderId;
+        }
+        book.FolderId = parentId;
     }
 
     private void ImportSingleUmm(string tempDir, string metadataFile)
@@ -801,6 +823,7 @@ public partial class SettingsWindow : Window
             }
         }
 
+        PlaceInLibraryFolder(pkg.Book);
         int newBookId = _database.AddBook(pkg.Book);
 
         if (pkg.TocItems != null && pkg.TocItems.Count > 0)

@@ -60,6 +60,21 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void FolderMadeMainGoesAfterItsNewSiblingsAndSwapsWithThem()
+    {
+        Db.CreateFolder("فقہ");
+        int fiqh = Db.GetFolderIdByName("فقہ")!.Value;
+        Db.CreateFolder("حنفی", fiqh);
+        int hanafi = Db.GetFolderIdByName("حنفی", "فقہ")!.Value;
+
+        Db.MoveFolderByName(hanafi, null!, null);
+        Assert.Equal(new[] { "فقہ", "حنفی" }, Db.GetLibraryFolders().Select(f => f.Name));
+
+        Db.SwapFolderOrder(fiqh, hanafi);
+        Assert.Equal(new[] { "حنفی", "فقہ" }, Db.GetLibraryFolders().Select(f => f.Name));
+    }
+
+    [Fact]
     public void RecentBooksKeepOneRowPerBookWithTheLatestPage()
     {
         var first = _lib.AddBook("اول");

@@ -1775,8 +1775,10 @@ namespace ObsaRex.Database
             }
 
             // When no target is found, or both names are empty, ParentId becomes NULL and the
-            // folder moves to the top level.
+            // folder moves to the top level. It goes after its new siblings, numbered as CreateFolder does.
+            int nextOrder = connection.QueryFirstOrDefault<int>("SELECT COALESCE(MAX(SortOrder), 0) + 1 FROM LibraryFolders WHERE IFNULL(ParentId, 0) = IFNULL(@ParentId, 0) AND Id <> @Id", new { ParentId = matchingFolderId, Id = folderId });
             connection.Execute("UPDATE LibraryFolders SET ParentId = @ParentId WHERE Id = @Id", new { ParentId = matchingFolderId, Id = folderId });
+            connection.Execute("UPDATE LibraryFolders SET SortOrder = @SortOrder WHERE Id = @Id", new { SortOrder = nextOrder, Id = folderId });
         }
 
         public List<TocItem> GetBookTOC(int bookId)
