@@ -747,14 +747,7 @@ public partial class SettingsWindow : Window
         int? parentId = null;
         foreach (var name in new[] { book.Category, book.Parent })
         {
-            if (string.IsNullOrEmpty(name)) continue;
-            int? folderId = _database.GetFolderIdByParentId(name, parentId);
-            if (folderId == null)
-            {
-                _database.CreateFolder(name, parentId);
-                folderId = _database.GetFolderIdByParentId(name, parentId);
-            }
-            parentId = folderId;
+            if (!string.IsNullOrEmpty(name)) parentId = _database.GetOrCreateFolder(name, parentId);
         }
         book.FolderId = parentId;
     }

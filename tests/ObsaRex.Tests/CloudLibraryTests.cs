@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using ObsaRex.Models;
 using ObsaRex.Services;
@@ -16,9 +15,6 @@ namespace ObsaRex.Tests;
 [Collection(nameof(PdfFolderTests))]
 public sealed class CloudLibraryTests : IDisposable
 {
-    private static string BuildPath(string key) => Path.GetFullPath(typeof(CloudLibraryTests).Assembly
-        .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!);
-
     private readonly TestLibrary _lib = new();
     private readonly string _served;
     private readonly string _pdfFolder;
@@ -35,7 +31,7 @@ public sealed class CloudLibraryTests : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         _baseUrl = $"http://127.0.0.1:{port}";
-        _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{BuildPath("LibraryServerDll")}\" --root \"{_served}\" --urls {_baseUrl}") { RedirectStandardOutput = true })!;
+        _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{TestLibrary.BuildPath("LibraryServerDll")}\" --root \"{_served}\" --urls {_baseUrl}") { RedirectStandardOutput = true })!;
         _server.BeginOutputReadLine();
         using var http = new HttpClient();
         for (int i = 0; ; i++)
@@ -106,7 +102,7 @@ public sealed class CloudLibraryTests : IDisposable
     [Fact]
     public async Task UpdateIsOfferedOnlyForANewerVersionAndItsInstallerIsFetched()
     {
-        File.Copy(BuildPath("InstallerExe"), Path.Combine(_served, "MaktabaIlmOAdabSetup.exe"));
+        File.Copy(TestLibrary.BuildPath("InstallerExe"), Path.Combine(_served, "MaktabaIlmOAdabSetup.exe"));
         string manifest = Path.Combine(_served, "app-update.json");
         File.WriteAllText(manifest, $$"""{ "version": "v99.1", "downloadUrl": "{{_baseUrl}}/MaktabaIlmOAdabSetup.exe", "releaseNotes": "نیا" }""");
 
@@ -116,7 +112,7 @@ public sealed class CloudLibraryTests : IDisposable
 
         string installer = (await AppUpdateService.DownloadInstallerAsync(info.DownloadUrl))!;
         Assert.Equal("MaktabaIlmOAdabSetup.exe", Path.GetFileName(installer));
-        Assert.Equal(File.ReadAllBytes(BuildPath("InstallerExe")), File.ReadAllBytes(installer));
+        Assert.Equal(File.ReadAllBytes(TestLibrary.BuildPath("InstallerExe")), File.ReadAllBytes(installer));
 
         File.WriteAllText(manifest, $$"""{ "version": "0.9.5", "downloadUrl": "{{_baseUrl}}/MaktabaIlmOAdabSetup.exe" }""");
         Assert.Null(await AppUpdateService.CheckForUpdateAsync(_lib.Database));

@@ -10,8 +10,7 @@ namespace ObsaRex.Tests;
 /// </summary>
 public sealed class InstallerTests : IDisposable
 {
-    private static readonly string InstallerExe = Path.GetFullPath(typeof(InstallerTests).Assembly
-        .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "InstallerExe").Value!);
+    private static readonly string InstallerExe = TestLibrary.BuildPath("InstallerExe");
 
     private readonly Process _xvfb;
     private readonly string _display;

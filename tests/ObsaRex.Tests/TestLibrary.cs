@@ -1,3 +1,4 @@
+using System.Reflection;
 using ObsaRex.Database;
 using ObsaRex.Models;
 using Xunit;
@@ -19,6 +20,12 @@ public sealed class TestLibrary : IDisposable
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Velvivio.db"), DbPath);
         Database = new VelvivioDatabase(DbPath);
     }
+
+    /// <summary>
+    /// A path the test project's build records (InstallerExe, LibraryServerDll).
+    /// </summary>
+    public static string BuildPath(string key) => Path.GetFullPath(typeof(TestLibrary).Assembly
+        .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!);
 
     public Book AddBook(string name, string author = "مصنف", int? folderId = null, string category = "فقہ", string path = "")
     {

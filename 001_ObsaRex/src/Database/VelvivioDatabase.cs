@@ -1736,6 +1736,20 @@ namespace ObsaRex.Database
             }
         }
 
+        /// <summary>
+        /// The id of the folder of this name under parentId, created first when there is none.
+        /// </summary>
+        public int? GetOrCreateFolder(string name, int? parentId)
+        {
+            int? folderId = GetFolderIdByParentId(name, parentId);
+            if (folderId == null)
+            {
+                CreateFolder(name, parentId);
+                folderId = GetFolderIdByParentId(name, parentId);
+            }
+            return folderId;
+        }
+
         public int? GetFolderIdByName(string name, string? parentName = null)
         {
             using var connection = new SqliteConnection(connectionString);

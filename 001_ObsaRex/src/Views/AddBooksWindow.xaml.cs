@@ -340,14 +340,7 @@ namespace ObsaRex.Views
                     if (string.IsNullOrEmpty(name)) continue;
 
                     // Get or Create sub folder
-                    int? folderId = _database.GetFolderIdByParentId(name, currentParentId);
-                    if (folderId == null)
-                    {
-                        _database.CreateFolder(name, currentParentId);
-                        folderId = _database.GetFolderIdByParentId(name, currentParentId);
-                    }
-
-                    currentParentId = folderId;
+                    currentParentId = _database.GetOrCreateFolder(name, currentParentId);
 
                     // Category is the first non-empty name and Parent the last one after it. For
                     // "A / B / C" that gives Category A and Parent C; B only shapes FolderId.
