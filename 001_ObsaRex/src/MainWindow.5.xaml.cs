@@ -444,6 +444,10 @@ namespace ObsaRex
                     {
                         page = 1;
                     }
+                    if (!textBox.IsReadOnly)
+                    {
+                        nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                    }
                     activeHighlightQuery = null;
                     currentPage = page;
                     loadPage();

@@ -149,7 +149,10 @@ namespace ObsaRex
                 HomeShelfEmptyState.Visibility = shelfBooks.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 HomeShelfBooksControl.Visibility = shelfBooks.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MainSnackbar.MessageQueue?.Enqueue("خرابی: " + ex.Message, null, null, null, false, true, TimeSpan.FromSeconds(4));
+            }
         }
 
         /// <summary>
@@ -291,9 +294,10 @@ namespace ObsaRex
             // The query is lowercased and trimmed once here, and each node compares against it
             // with ContainsNormalized.
             string query = SearchBox.Text.ToLower().Trim();
-            if (string.IsNullOrWhiteSpace(query))
+            if (string.IsNullOrWhiteSpace(query) || _allCategories == null)
             {
-                // An empty query puts back the full collection instead of a filtered copy.
+                // An empty query, or a library that has not loaded, puts back the full collection
+                // instead of a filtered copy.
                 LibraryTreeView.ItemsSource = _allCategories;
                 return;
             }

@@ -24,6 +24,7 @@ namespace ObsaRex
         private VelvivioDatabase _database;
         private bool _isUpdatingFilters = false;
         private bool _suppressSelectionOpen = false;
+        private int _searchRun = 0;
 
         public VelvivioDatabase Database
         {
@@ -170,6 +171,7 @@ namespace ObsaRex
             // Old results and the filter bar are cleared before the await so stale hits are not
             // shown while the new search runs.
             UpdateResultCount("تلاش جاری ہے...");
+            int searchRun = ++_searchRun;
             ListContentSearchResults.ItemsSource = null;
             GridContentSearchResults.ItemsSource = null;
             ContentFilterBar.Visibility = Visibility.Collapsed;
@@ -245,6 +247,8 @@ namespace ObsaRex
                     return output;
                 });
 
+                // A search started after this one has taken over the list.
+                if (searchRun != _searchRun) return;
                 _allContentResults = aggResults ?? new List<SearchResult>();
                 PopulateContentFilters();
                 ApplyContentFilters();

@@ -358,6 +358,7 @@ public partial class SettingsWindow : Window
 
             int skipped = 0; // already exist
             int generated = 0;
+            int failed = 0;
 
             for (int i = 0; i < books.Count; i++)
             {
@@ -412,7 +413,7 @@ public partial class SettingsWindow : Window
                             await tcs.Task;
                             generated++;
                         }
-                        catch { }
+                        catch { failed++; }
                     }
                 }
 
@@ -430,6 +431,8 @@ public partial class SettingsWindow : Window
             string resultMsg = generated > 0
                 ? $"مکمل! {generated} نئے تھمبنیل بنائے گئے، {skipped} پہلے سے موجود تھے اس لیے چھوڑ دیے گئے۔"
                 : $"تمام {skipped} تھمبنیل پہلے سے موجود ہیں، کوئی نیا نہیں بنا!";
+            // Books whose PDF could not be rendered or saved are counted apart.
+            if (failed > 0) resultMsg += $"\n{failed} کتب کے تھمبنیل نہیں بن سکے۔";
 
             progressWindow.ReportSuccess(resultMsg);
         }

@@ -260,7 +260,8 @@ namespace MaktabaIlmOAdabSetup
         {
             try
             {
-                using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("app_icon.png");
+                // The image reads from its stream for as long as it lives, so the stream is left open.
+                var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("app_icon.png");
                 if (stream != null)
                 {
                     box.Image = Image.FromStream(stream);

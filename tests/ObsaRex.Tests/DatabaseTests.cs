@@ -75,6 +75,24 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void FolderTableMadeAtStartIsSeededFromCategoriesAndTakesNewFolders()
+    {
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={_lib.DbPath}"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "DROP TABLE LibraryFolders; INSERT INTO ARABICBOOK (NAME, CATEGORY, PARENT) VALUES ('ہدایہ', 'فقہ', 'حنفی')";
+            command.ExecuteNonQuery();
+        }
+
+        var db = new Database.VelvivioDatabase(_lib.DbPath);
+        db.CreateFolder("تفسیر");
+
+        Assert.Equal(new[] { "تفسیر", "حنفی", "فقہ" }, db.GetLibraryFolders().Select(f => f.Name).Order());
+        Assert.Equal(db.GetFolderIdByName("فقہ"), db.GetLibraryFolders().Single(f => f.Name == "حنفی").ParentId);
+    }
+
+    [Fact]
     public void RecentBooksKeepOneRowPerBookWithTheLatestPage()
     {
         var first = _lib.AddBook("اول");

@@ -175,7 +175,7 @@ namespace ObsaRex.Database
                         ParentName TEXT,
                         ParentId INTEGER,
                         SortOrder INTEGER NOT NULL,
-                        IsMainFolder INTEGER NOT NULL
+                        IsMainFolder INTEGER NOT NULL DEFAULT 0
                     )";
             connection.Execute(createLibraryFoldersQuery);
 

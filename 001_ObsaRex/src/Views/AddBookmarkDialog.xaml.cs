@@ -60,7 +60,7 @@ namespace ObsaRex.Views
                 {
                     // A chip already present in the text is not appended again, so repeated clicks
                     // add no duplicates.
-                    if (!currentText.Contains(chip))
+                    if (!currentText.Split(new[] { '،', ',', ';', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(chip))
                     {
                         TxtTags.Text = currentText + "، " + chip;
                     }

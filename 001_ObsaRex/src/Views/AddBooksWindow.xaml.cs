@@ -20,6 +20,7 @@ namespace ObsaRex.Views
         private string? _attachedPdfFromPreview = null;
         private int _startPdfPage = 1;
         private List<ComboBox> _dynamicComboBoxes = new List<ComboBox>();
+        private Dictionary<ComboBox, string> _handledLevelTexts = new Dictionary<ComboBox, string>();
 
         /// <summary>
         /// initialHierarchy lists folder names from the root down. Each name pre-fills one combo,
@@ -78,6 +79,7 @@ namespace ObsaRex.Views
 
                 FoldersPanel.Children.Add(combo);
                 _dynamicComboBoxes.Add(combo);
+                _handledLevelTexts[combo] = initialText.Trim();
             }
             catch { }
         }
@@ -108,6 +110,9 @@ namespace ObsaRex.Views
             if (index == -1) return;
 
             string selectedText = changedComboBox.Text.Trim();
+            // Focus leaving a combo whose text has not changed keeps the levels below it.
+            if (_handledLevelTexts.TryGetValue(changedComboBox, out string? handledText) && handledText == selectedText) return;
+            _handledLevelTexts[changedComboBox] = selectedText;
 
             // Remove subsequent ComboBoxes
             while (_dynamicComboBoxes.Count > index + 1)

@@ -101,6 +101,8 @@ public partial class BulkAddTocWindow : Window
                 string[] lines = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
+                    // A line of only spaces or tabs is blank too.
+                    if (string.IsNullOrWhiteSpace(line)) continue;
                     // A trailing number after whitespace becomes the page. For example, "Chapter 3
                     // 45" gives the title "Chapter 3" and page 45, while "Intro12" stays a title
                     // with no page.

@@ -2,6 +2,7 @@ using PdfiumViewer;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
@@ -83,7 +84,9 @@ namespace ObsaRex.Views
             
             // An empty or null list becomes one empty page, so index 0 always exists.
             WordPages = existingPages != null && existingPages.Count > 0 ? new List<string>(existingPages) : new List<string> { "" };
-            WordHeadings = existingHeadings != null ? new List<WordHeading>(existingHeadings) : new List<WordHeading>();
+            // The headings are copied field by field: page edits shift WordPage in place, and a
+            // cancel must leave the caller's objects as they were.
+            WordHeadings = existingHeadings != null ? existingHeadings.ConvertAll(h => new WordHeading { Title = h.Title, Level = h.Level, WordPage = h.WordPage }) : new List<WordHeading>();
             
             _currentPdfPage = Math.Max(1, initialPdfPage);
             // The Word start here comes from the PDF start number, so both sides begin on the same
@@ -167,12 +170,13 @@ namespace ObsaRex.Views
 
         private void UpdateTocCheckBoxUI()
         {
-            // This runs on every page render. The checkbox is enabled and checked whenever at
-            // least one heading exists, and disabled and unchecked otherwise.
+            // This runs on every page render. The checkbox is enabled whenever at least one
+            // heading exists, and checked when it becomes enabled, so a later untick is kept. With
+            // no heading it is disabled and unchecked.
             if (WordHeadings.Count > 0)
             {
                 ChkAutoImportToc.Content = $"ورڈ / عنوانات سے خودکار فہرست بنائیں ({WordHeadings.Count} عنوانات)";
-                ChkAutoImportToc.IsChecked = true;
+                if (!ChkAutoImportToc.IsEnabled) ChkAutoImportToc.IsChecked = true;
                 ChkAutoImportToc.IsEnabled = true;
             }
             else
@@ -237,10 +241,22 @@ namespace ObsaRex.Views
 
             if (dlg.ShowDialog() == true && File.Exists(dlg.FileName))
             {
+                string previousPdfPath = _pdfPath;
                 _pdfPath = dlg.FileName;
-                AttachedPdfPath = dlg.FileName;
                 _currentPdfPage = 1;
-                LoadPdfDocumentIfAvailable();
+                try
+                {
+                    LoadPdfDocumentIfAvailable();
+                    AttachedPdfPath = dlg.FileName;
+                }
+                catch (Exception ex)
+                {
+                    // A file that won't open is not attached, and the earlier PDF, if any, is
+                    // shown again.
+                    MessageBox.Show("فائل لوڈ کرنے میں خرابی: " + ex.Message, "غلطی", MessageBoxButton.OK, MessageBoxImage.Error);
+                    _pdfPath = previousPdfPath;
+                    LoadPdfDocumentIfAvailable();
+                }
                 RenderPdfPage();
                 UpdateSummary();
             }
@@ -526,8 +542,38 @@ namespace ObsaRex.Views
             int idx = _currentWordPage - 1;
             if (idx >= 0 && idx < WordPages.Count)
             {
-                WordPages[idx] = TxtWordPreview.Text ?? "";
+                // The box shows the page without its [[..]] markers, so only the changed span is
+                // written back into the stored page, and the markers inside that span are kept.
+                string stored = WordPages[idx] ?? "", shown = WordDocumentService.StripFormattingMarkers(stored), text = TxtWordPreview.Text ?? "";
+                int head = 0, tail = 0;
+                while (head < shown.Length && head < text.Length && shown[head] == text[head]) head++;
+                while (tail < shown.Length - head && tail < text.Length - head && shown[shown.Length - 1 - tail] == text[text.Length - 1 - tail]) tail++;
+                int start = StoredIndex(stored, head), end = Math.Max(start, StoredIndex(stored, shown.Length - tail));
+                string keptMarkers = string.Concat(FormattingMarker.Matches(stored.Substring(start, end - start)).Select(m => m.Value));
+                WordPages[idx] = stored.Substring(0, start) + text.Substring(head, text.Length - head - tail) + keptMarkers + stored.Substring(end);
             }
+        }
+
+        private static readonly Regex FormattingMarker = new Regex(@"\[\[/?[A-Z0-9]+\]\]");
+
+        /// <summary>
+        /// Maps a position in the preview, which shows the page without its markers, to one in the
+        /// stored page. Closing markers there that show no text stay before it, and the others
+        /// after it.
+        /// </summary>
+        private static int StoredIndex(string stored, int shownIndex)
+        {
+            int shown = 0, last = 0;
+            foreach (Match marker in FormattingMarker.Matches(stored))
+            {
+                shown += marker.Index - last;
+                int markerShown = WordDocumentService.StripFormattingMarkers(marker.Value).Length;
+                if (shown > shownIndex || (shown == shownIndex && (markerShown > 0 || !marker.Value.StartsWith("[[/")))) return marker.Index - (shown - shownIndex);
+                shown += markerShown;
+                last = marker.Index + marker.Length;
+                if (shown > shownIndex) return last;
+            }
+            return Math.Min(stored.Length, last + shownIndex - shown);
         }
 
         private void PushUndoSnapshot()
@@ -642,8 +688,11 @@ namespace ObsaRex.Views
 
             PushUndoSnapshot();
 
-            string firstPart = currentFullText.Substring(0, caret).TrimEnd('\r', '\n');
-            string secondPart = currentFullText.Substring(caret).TrimStart('\r', '\n');
+            // The stored page is cut at the caret's place in it, so its markers are kept.
+            string storedText = WordPages[_currentWordPage - 1] ?? "";
+            int cut = StoredIndex(storedText, caret);
+            string firstPart = storedText.Substring(0, cut).TrimEnd('\r', '\n');
+            string secondPart = storedText.Substring(cut).TrimStart('\r', '\n');
 
             WordPages[_currentWordPage - 1] = firstPart;
             WordPages.Insert(_currentWordPage, secondPart);
@@ -796,7 +845,8 @@ namespace ObsaRex.Views
                     ImgPdfPreview.Source = bitmap;
                 }
             }
-            catch { }
+            // A page that fails to render shows blank, not the previous page's image.
+            catch { ImgPdfPreview.Source = null; }
             UpdateSummary();
         }
 
