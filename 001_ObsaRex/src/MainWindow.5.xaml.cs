@@ -623,6 +623,11 @@ namespace ObsaRex
                     grid3.UpdateLayout();
                     fitPageAction();
                 }
+                // Edited text is saved first, as on the page buttons, since the page is reloaded.
+                if (!textBox.IsReadOnly)
+                {
+                    nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                }
                 activeHighlightQuery = newQuery;
                 // A target of zero or less keeps the current page, but the page is still reloaded
                 // so the new query is highlighted.
