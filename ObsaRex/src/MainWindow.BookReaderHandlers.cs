@@ -52,13 +52,13 @@ namespace ObsaRex
                     PageNumber = currentPage,
                     Content = content
                 });
-                editor.Owner = nw;
+                editor.Owner = mainWindow;
                 editor.ShowDialog();
                 if (editor.IsSaved)
                 {
-                    nw._database.AddNote(editor.CurrentNote);
-                    nw.LoadSidebarNotes(book.Id);
-                    nw.MainSnackbar.MessageQueue?.Enqueue("نوٹ محفوظ ہو گیا۔", null, null, null, false, true, TimeSpan.FromSeconds(2));
+                    mainWindow._database.AddNote(editor.CurrentNote);
+                    mainWindow.LoadSidebarNotes(book.Id);
+                    mainWindow.MainSnackbar.MessageQueue?.Enqueue("نوٹ محفوظ ہو گیا۔", null, null, null, false, true, TimeSpan.FromSeconds(2));
                 }
             }
 
@@ -78,7 +78,7 @@ namespace ObsaRex
                     // BringIntoView is deferred to Background priority so the newly assigned
                     // document is laid out first. Any failure only loses the scroll to the first
                     // match.
-                    nw.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                    mainWindow.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                     {
                         try
                         {
@@ -101,15 +101,15 @@ namespace ObsaRex
                     title = title.Substring(0, 80) + "...";
                 }
                 selectionPopup.IsOpen = false;
-                AddBookmarkDialog dialog = new AddBookmarkDialog(nw._database, book.Id, book.Name, currentPage, title)
+                AddBookmarkDialog dialog = new AddBookmarkDialog(mainWindow._database, book.Id, book.Name, currentPage, title)
                 {
-                    Owner = nw
+                    Owner = mainWindow
                 };
                 dialog.ShowDialog();
                 if (dialog.IsSaved)
                 {
-                    nw.LoadSidebarBookmarks(book.Id);
-                    nw.MainSnackbar.MessageQueue?.Enqueue("بُک مارک محفوظ ہو گیا۔", null, null, null, false, true, TimeSpan.FromSeconds(2));
+                    mainWindow.LoadSidebarBookmarks(book.Id);
+                    mainWindow.MainSnackbar.MessageQueue?.Enqueue("بُک مارک محفوظ ہو گیا۔", null, null, null, false, true, TimeSpan.FromSeconds(2));
                 }
             }
 
@@ -124,7 +124,7 @@ namespace ObsaRex
                 // An empty or whitespace selection still opens the dialog, with a default title.
                 AddTocItemWindow tocWin = new AddTocItemWindow(currentPage, string.IsNullOrWhiteSpace(title) ? "نیا عنوان" : title, false)
                 {
-                    Owner = nw
+                    Owner = mainWindow
                 };
                 // The window is shown modelessly, so saving happens in the Closed handler rather
                 // than after Show returns.
@@ -139,15 +139,15 @@ namespace ObsaRex
                             PageNumber = tocWin.PageNumber,
                             IsFolder = tocWin.IsFolder ? 1 : 0
                         };
-                        nw._database.AddTocItem(item);
-                        nw.RefreshGlobalToc(book.Id);
+                        mainWindow._database.AddTocItem(item);
+                        mainWindow.RefreshGlobalToc(book.Id);
                         if (!string.IsNullOrWhiteSpace(item.Title))
                         {
                             // The title is added before the page is re-rendered, so the new entry
                             // can be picked up for heading highlighting on this page.
                             tocTitles.Add(item.Title.Trim());
                         }
-                        setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
+                        SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
                     }
                 };
                 tocWin.Show();
@@ -156,7 +156,7 @@ namespace ObsaRex
             internal void OnManageTagsClick(object sender, RoutedEventArgs e)
             {
                 selectionPopup.IsOpen = false;
-                nw.BtnGlobalTags_Click(sender, e);
+                mainWindow.BtnGlobalTags_Click(sender, e);
             }
 
             internal void OnPanelResize(object sender, EventArgs e)
@@ -174,7 +174,7 @@ namespace ObsaRex
                 if (e.Key == Key.B && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                 {
                     e.Handled = true;
-                    nw.CreateBookmarkForCurrentPage();
+                    mainWindow.CreateBookmarkForCurrentPage();
                 }
             }
 
@@ -200,7 +200,7 @@ namespace ObsaRex
                     // Text is written only in edit mode and only for a real page.
                     if (!textBox.IsReadOnly && currentPage > 0)
                     {
-                        nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                        mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                     }
                     // The viewer's own page wins. The stored page is the fallback, and a typed
                     // book page is the last resort, converted back to a PDF page.
@@ -213,7 +213,7 @@ namespace ObsaRex
                     if (page > 0)
                     {
                         currentPage = page;
-                        nw._database.SaveRecentBook(book, page);
+                        mainWindow._database.SaveRecentBook(book, page);
                     }
                 }
                 catch
@@ -225,7 +225,7 @@ namespace ObsaRex
             {
                 // Syncing first makes the returned page follow the viewer rather than the last
                 // page this session loaded.
-                saveCurrentPageAction?.Invoke();
+                SaveCurrentPage();
                 return currentPage;
             }
 
@@ -234,8 +234,8 @@ namespace ObsaRex
                 // For 800 ms the tracker ignores the viewer. Without this, the page the viewer
                 // still shows could overwrite the page just requested and bounce navigation back.
                 ignoreTrackerUntil = DateTime.UtcNow.AddMilliseconds(800);
-                updatePageDisplay();
-                setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
+                UpdatePageDisplay();
+                SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
                 if (!string.IsNullOrEmpty(finalPdfPath))
                 {
                     try
@@ -247,7 +247,7 @@ namespace ObsaRex
                             string viewerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SumatraPDF.exe");
                             if (!File.Exists(viewerPath))
                             {
-                                nw.MainSnackbar.MessageQueue?.Enqueue("پی ڈی ایف ویور (SumatraPDF.exe) ایپ کے فولڈر میں موجود نہیں ہے۔", null, null, null, false, true, TimeSpan.FromSeconds(4));
+                                mainWindow.MainSnackbar.MessageQueue?.Enqueue("پی ڈی ایف ویور (SumatraPDF.exe) ایپ کے فولڈر میں موجود نہیں ہے۔", null, null, null, false, true, TimeSpan.FromSeconds(4));
                             }
                             else
                             {
@@ -266,7 +266,7 @@ namespace ObsaRex
                     {
                     }
                 }
-                nw._database.SaveRecentBook(book, currentPage);
+                mainWindow._database.SaveRecentBook(book, currentPage);
             }
 
             internal void FitPage()
@@ -275,14 +275,14 @@ namespace ObsaRex
                 {
                     // Layout is forced first so the panel's client size reflects any column widths
                     // just changed.
-                    grid3.UpdateLayout();
+                    tabGrid.UpdateLayout();
                     if (panel.ClientSize.Width > 0 && panel.ClientSize.Height > 0)
                     {
                         NativeMethods.ResizeChildWindows(panel.Handle, panel.ClientSize.Width, panel.ClientSize.Height);
                     }
                     // A second resize after the pending layout pass catches sizes that settle only
                     // after this call.
-                    nw.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ResizeViewerToPanel));
+                    mainWindow.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ResizeViewerToPanel));
                 }
                 catch
                 {
@@ -324,14 +324,14 @@ namespace ObsaRex
                         // currentPage changes.
                         if (!textBox.IsReadOnly)
                         {
-                            nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                            mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                         }
                         // A page turned in the viewer drops the search highlight.
                         activeHighlightQuery = null;
                         currentPage = viewerPage;
-                        updatePageDisplay();
-                        setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), null);
-                        nw._database.SaveRecentBook(book, currentPage);
+                        UpdatePageDisplay();
+                        SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), null);
+                        mainWindow._database.SaveRecentBook(book, currentPage);
                     }
                 }
                 catch
@@ -342,25 +342,25 @@ namespace ObsaRex
             internal void OnReaderLoaded(object sender, RoutedEventArgs e)
             {
                 pageTracker.Start();
-                fitPageAction();
+                FitPage();
             }
 
             internal void OnReaderUnloaded(object sender, RoutedEventArgs e)
             {
                 pageTracker.Stop();
-                saveCurrentPageAction?.Invoke();
+                SaveCurrentPage();
             }
 
             internal void OnDocumentTabSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
             {
                 // SelectionChanged bubbles up from nested selectors. Only this tab control's own
                 // changes may start or stop the tracker.
-                if (e.Source != nw.DocumentTabControl)
+                if (e.Source != mainWindow.DocumentTabControl)
                 {
                     return;
                 }
                 // The tracker polls only while this reader's tab is selected.
-                if (nw.DocumentTabControl.SelectedItem == tabItem2)
+                if (mainWindow.DocumentTabControl.SelectedItem == tabItem)
                 {
                     pageTracker.Start();
                     return;
@@ -384,7 +384,7 @@ namespace ObsaRex
                     if (totalBookPages <= 0 || currentPage < totalBookPages)
                     {
                         currentPage++;
-                        loadPage();
+                        LoadPage();
                     }
                     e.Handled = true;
                     return;
@@ -394,7 +394,7 @@ namespace ObsaRex
                     if (currentPage > 1)
                     {
                         currentPage--;
-                        loadPage();
+                        LoadPage();
                     }
                     e.Handled = true;
                 }
@@ -406,11 +406,11 @@ namespace ObsaRex
                 {
                     if (!textBox.IsReadOnly)
                     {
-                        nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                        mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                     }
                     activeHighlightQuery = null;
                     currentPage++;
-                    loadPage();
+                    LoadPage();
                 }
             }
 
@@ -420,11 +420,11 @@ namespace ObsaRex
                 {
                     if (!textBox.IsReadOnly)
                     {
-                        nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                        mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                     }
                     activeHighlightQuery = null;
                     currentPage--;
-                    loadPage();
+                    LoadPage();
                 }
             }
 
@@ -446,11 +446,11 @@ namespace ObsaRex
                     }
                     if (!textBox.IsReadOnly)
                     {
-                        nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                        mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                     }
                     activeHighlightQuery = null;
                     currentPage = page;
-                    loadPage();
+                    LoadPage();
                 }
             }
 
@@ -459,7 +459,7 @@ namespace ObsaRex
                 activeHighlightQuery = null;
                 // The page is re-rendered without the search highlight before editing begins, and
                 // edit mode is marked by a yellow background.
-                setUnicodeText(getUnicodeText(), null);
+                SetUnicodeText(GetUnicodeText(), null);
                 textBox.IsReadOnly = false;
                 textBox.Background = new SolidColorBrush(Color.FromRgb(255, 255, 224));
                 btnSave.IsEnabled = true;
@@ -468,14 +468,14 @@ namespace ObsaRex
 
             internal void OnSaveClick(object sender, RoutedEventArgs e)
             {
-                nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                 textBox.IsReadOnly = true;
                 textBox.Background = ThemeService.HexBrush(readerPalette.ReaderPageBg);
                 btnSave.IsEnabled = false;
                 btnEdit.IsEnabled = true;
                 // The page is re-read from the database so it is rendered exactly as stored, with
                 // headings highlighted again.
-                setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), null);
+                SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), null);
                 System.Windows.MessageBox.Show("متن کامیابی سے محفوظ کر لیا گیا۔", "کامیابی", MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
 
@@ -486,7 +486,7 @@ namespace ObsaRex
                 if (unicodeFontSize < 40.0)
                 {
                     unicodeFontSize += 2.0;
-                    setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
+                    SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
                 }
             }
 
@@ -495,7 +495,7 @@ namespace ObsaRex
                 if (unicodeFontSize > 14.0)
                 {
                     unicodeFontSize -= 2.0;
-                    setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
+                    SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), activeHighlightQuery);
                 }
             }
 
@@ -513,7 +513,7 @@ namespace ObsaRex
                 }
                 WordPdfCompareWindow compareWindow = new WordPdfCompareWindow(finalPdfPath, openFileDialog.FileName, currentPage, 1)
                 {
-                    Owner = nw
+                    Owner = mainWindow
                 };
                 if (!compareWindow.ShowDialog().GetValueOrDefault())
                 {
@@ -525,18 +525,18 @@ namespace ObsaRex
                 {
                     finalPdfPath = compareWindow.AttachedPdfPath;
                     isUnicodeOnlyBook = false;
-                    nw._database.UpdateBookPath(book.Id, finalPdfPath);
+                    mainWindow._database.UpdateBookPath(book.Id, finalPdfPath);
                 }
                 Dictionary<int, string> pages = compareWindow.BuildAlignedPages();
                 var tocItems = compareWindow.BuildAlignedTocItems();
                 startPdfPage = compareWindow.SelectedPdfStartPage;
                 // Stored pages are replaced in bulk together with the chosen start page, so page
                 // numbering and the stored text stay in step.
-                nw._database.ReplaceBookPagesBulk(book.Id, pages, startPdfPage);
+                mainWindow._database.ReplaceBookPagesBulk(book.Id, pages, startPdfPage);
                 if (tocItems.Count > 0)
                 {
-                    nw._database.SaveBookTocHierarchy(book.Id, tocItems, true);
-                    nw.RefreshGlobalToc(book.Id);
+                    mainWindow._database.SaveBookTocHierarchy(book.Id, tocItems, true);
+                    mainWindow.RefreshGlobalToc(book.Id);
                     foreach (var tocItem in tocItems)
                     {
                         // On import, titles are added to the existing set. Realignment instead
@@ -550,24 +550,24 @@ namespace ObsaRex
                 {
                     totalBookPages = pages.Count;
                 }
-                updatePageDisplay();
-                setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), null);
+                UpdatePageDisplay();
+                SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), null);
                 string tocInfo = tocItems.Count > 0 ? $" اور {tocItems.Count} فہرست کے عنوانات" : "";
-                nw.MainSnackbar.MessageQueue?.Enqueue($"ورڈ فائل کے {pages.Count} صفحات{tocInfo} کامیابی سے شامل کر دیے گئے۔", null, null, null, false, true, TimeSpan.FromSeconds(4));
+                mainWindow.MainSnackbar.MessageQueue?.Enqueue($"ورڈ فائل کے {pages.Count} صفحات{tocInfo} کامیابی سے شامل کر دیے گئے۔", null, null, null, false, true, TimeSpan.FromSeconds(4));
             }
 
             internal void OnRealignUnicodeClick(object sender, RoutedEventArgs e)
             {
-                List<string> bookPages = nw._database.GetAllBookPages(book.Id);
+                List<string> bookPages = mainWindow._database.GetAllBookPages(book.Id);
                 // Only non-folder contents entries become headings, all at level 1, with page
                 // numbers raised to at least 1.
-                List<WordHeading> headings = nw._database.GetBookTOC(book.Id)
+                List<WordHeading> headings = mainWindow._database.GetBookTOC(book.Id)
                     .Where(t => t.IsFolder == 0)
                     .Select(t => new WordHeading { Title = t.Title, Level = 1, WordPage = Math.Max(1, t.PageNumber) })
                     .ToList();
                 WordPdfCompareWindow compareWindow = new WordPdfCompareWindow(finalPdfPath, bookPages, headings, currentPage)
                 {
-                    Owner = nw
+                    Owner = mainWindow
                 };
                 if (!compareWindow.ShowDialog().GetValueOrDefault())
                 {
@@ -577,24 +577,24 @@ namespace ObsaRex
                 {
                     finalPdfPath = compareWindow.AttachedPdfPath;
                     isUnicodeOnlyBook = false;
-                    nw._database.UpdateBookPath(book.Id, finalPdfPath);
+                    mainWindow._database.UpdateBookPath(book.Id, finalPdfPath);
                     // With a PDF now attached, the two panes are restored side by side, and the
                     // page is reloaded so the viewer is launched.
-                    grid4.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
-                    grid4.ColumnDefinitions[1].Width = new GridLength(5.0);
-                    grid4.ColumnDefinitions[2].Width = new GridLength(1.0, GridUnitType.Star);
-                    grid3.UpdateLayout();
-                    fitPageAction();
-                    loadPage();
+                    contentGrid.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
+                    contentGrid.ColumnDefinitions[1].Width = new GridLength(5.0);
+                    contentGrid.ColumnDefinitions[2].Width = new GridLength(1.0, GridUnitType.Star);
+                    tabGrid.UpdateLayout();
+                    FitPage();
+                    LoadPage();
                 }
                 Dictionary<int, string> pages = compareWindow.BuildAlignedPages();
                 var tocItems = compareWindow.BuildAlignedTocItems();
                 startPdfPage = compareWindow.SelectedPdfStartPage;
-                nw._database.ReplaceBookPagesBulk(book.Id, pages, startPdfPage);
+                mainWindow._database.ReplaceBookPagesBulk(book.Id, pages, startPdfPage);
                 if (tocItems.Count > 0)
                 {
-                    nw._database.SaveBookTocHierarchy(book.Id, tocItems, true);
-                    nw.RefreshGlobalToc(book.Id);
+                    mainWindow._database.SaveBookTocHierarchy(book.Id, tocItems, true);
+                    mainWindow.RefreshGlobalToc(book.Id);
                     // Realignment replaces the contents, so old titles are dropped before the new
                     // ones are added.
                     tocTitles.Clear();
@@ -607,26 +607,26 @@ namespace ObsaRex
                 {
                     totalBookPages = pages.Count;
                 }
-                updatePageDisplay();
-                setUnicodeText(nw._database.GetBookPageText(book.Id, currentPage), null);
-                nw.MainSnackbar.MessageQueue?.Enqueue("یونیکوڈ کی نئی سیٹنگز محفوظ کر دی گئیں۔", null, null, null, false, true, TimeSpan.FromSeconds(3));
+                UpdatePageDisplay();
+                SetUnicodeText(mainWindow._database.GetBookPageText(book.Id, currentPage), null);
+                mainWindow.MainSnackbar.MessageQueue?.Enqueue("یونیکوڈ کی نئی سیٹنگز محفوظ کر دی گئیں۔", null, null, null, false, true, TimeSpan.FromSeconds(3));
             }
 
             internal void NavigateTo(int targetPage, string newQuery, bool showSideBySide)
             {
                 if (showSideBySide)
                 {
-                    grid4.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
-                    grid4.ColumnDefinitions[1].Width = new GridLength(5.0);
-                    grid4.ColumnDefinitions[2].Width = new GridLength(1.0, GridUnitType.Star);
-                    stackPanel2.Visibility = Visibility.Visible;
-                    grid3.UpdateLayout();
-                    fitPageAction();
+                    contentGrid.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
+                    contentGrid.ColumnDefinitions[1].Width = new GridLength(5.0);
+                    contentGrid.ColumnDefinitions[2].Width = new GridLength(1.0, GridUnitType.Star);
+                    navigationBar.Visibility = Visibility.Visible;
+                    tabGrid.UpdateLayout();
+                    FitPage();
                 }
                 // Edited text is saved first, as on the page buttons, since the page is reloaded.
                 if (!textBox.IsReadOnly)
                 {
-                    nw._database.SaveBookPageText(book.Id, currentPage, getUnicodeText());
+                    mainWindow._database.SaveBookPageText(book.Id, currentPage, GetUnicodeText());
                 }
                 activeHighlightQuery = newQuery;
                 // A target of zero or less keeps the current page, but the page is still reloaded
@@ -640,13 +640,13 @@ namespace ObsaRex
                     }
                     currentPage = targetPage;
                 }
-                loadPage();
+                LoadPage();
             }
 
             internal void Reload()
             {
-                loadPage();
-                fitPageAction();
+                LoadPage();
+                FitPage();
             }
 
             internal async Task LoadPdfInfoAsync()
@@ -661,7 +661,7 @@ namespace ObsaRex
                             // the Dispatcher. The label follows the same offset rule as
                             // UpdatePageDisplay.
                             int count = document.PageCount;
-                            nw.Dispatcher.BeginInvoke(new Action(() =>
+                            mainWindow.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 totalBookPages = count;
                                 txtTotalPages.Text = startPdfPage > 1
@@ -678,7 +678,7 @@ namespace ObsaRex
                 // ignored.
                 try
                 {
-                    await ThumbnailService.EnsureThumbnailAsync(book, nw._database);
+                    await ThumbnailService.EnsureThumbnailAsync(book, mainWindow._database);
                 }
                 catch
                 {

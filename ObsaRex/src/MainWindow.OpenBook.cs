@@ -71,20 +71,20 @@ namespace ObsaRex
                 }
             }
 
-            int targetPage = _database.GetLastPage(book.Id);
+            int lastPage = _database.GetLastPage(book.Id);
             // For example, initialPage 0 with saved page 15 gives 15. With nothing saved,
             // GetLastPage returning 0 gives 1.
-            int currentPage = (initialPage > 0) ? initialPage : (targetPage > 0 ? targetPage : 1);
+            int currentPage = (initialPage > 0) ? initialPage : (lastPage > 0 ? lastPage : 1);
             int startPdfPage = _database.GetBookStartPdfPage(book.Id);
-            string finalPdfPath2 = PdfPathHelper.ResolvePdfPath(book, _database);
-            int maxPageNum = _database.GetBookMaxUnicodePage(book.Id);
+            string finalPdfPath = PdfPathHelper.ResolvePdfPath(book, _database);
+            int maxUnicodePage = _database.GetBookMaxUnicodePage(book.Id);
             // An empty resolved PDF path is the only test for a Unicode-only book. The PDF panel,
             // renderer and page-count lookup are all skipped on this flag.
-            bool isUnicodeOnlyBook = string.IsNullOrEmpty(finalPdfPath2);
+            bool isUnicodeOnlyBook = string.IsNullOrEmpty(finalPdfPath);
 
             int totalBookPages = 0;
             // Neither a PDF nor any Unicode page exists, so there is nothing to show locally.
-            if (isUnicodeOnlyBook && maxPageNum <= 0)
+            if (isUnicodeOnlyBook && maxUnicodePage <= 0)
             {
                 var result = MessageBox.Show(
                     $"کتاب «{book.Name}» مکتبہ میں موجود نہیں ہے۔\nکیا آپ اسے آن لائن (سٹریمنگ کے ذریعے) ڈاؤنلوڈ کر کے کھولنا چاہتے ہیں؟",
@@ -110,7 +110,7 @@ namespace ObsaRex
                 // Unicode-only books always show the text panel. Their total page count is the
                 // highest Unicode page number rather than a PDF page count.
                 openSideBySide = true;
-                totalBookPages = maxPageNum;
+                totalBookPages = maxUnicodePage;
             }
 
             // Create Tab Header with Close Button
@@ -173,17 +173,17 @@ namespace ObsaRex
                 }
             };
 
-            Grid grid3 = new Grid();
-            grid3.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            grid3.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            Grid tabGrid = new Grid();
+            tabGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            tabGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
             // Reader palette for theme-aware chrome on this tab.
-            var readerPalette = ObsaRex.Services.ThemeService.GetPalette(null);
+            var readerPalette = ThemeService.GetPalette(null);
 
             Border borderTop = new Border
             {
-                Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.ReaderToolbarBg),
-                BorderBrush = ObsaRex.Services.ThemeService.HexBrush(readerPalette.CardBorder),
+                Background = ThemeService.HexBrush(readerPalette.ReaderToolbarBg),
+                BorderBrush = ThemeService.HexBrush(readerPalette.CardBorder),
                 BorderThickness = new Thickness(0, 0, 0, 1.5),
                 Margin = new Thickness(0, 0, 0, 4)
             };
@@ -195,7 +195,7 @@ namespace ObsaRex
             };
 
             // ── Navigation Controls ──────────────────────────────────────────
-            WrapPanel stackPanel2 = new WrapPanel
+            WrapPanel navigationBar = new WrapPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Visibility = Visibility.Collapsed,
@@ -242,8 +242,8 @@ namespace ObsaRex
             ApplyPrimaryStyle(btnAddWordFile, "SecondaryBtnBgBrush", "ActionBtnFgBrush");
             btnAddWordFile.Margin = new Thickness(8, 3, 3, 3);
 
-            Button btnFontSettings = new Button { Content = "⚙️ یونیکوڈ سیٹنگ / پریویو", ToolTip = "موجودہ یونیکوڈ صفحات اور عنوانات کی دوبارہ سیٹنگ کے لیے پریویو ونڈو کھولیں" };
-            ApplyPrimaryStyle(btnFontSettings, "ActionBtnBgBrush", "ActionBtnFgBrush");
+            Button btnUnicodeSettings = new Button { Content = "⚙️ یونیکوڈ سیٹنگ / پریویو", ToolTip = "موجودہ یونیکوڈ صفحات اور عنوانات کی دوبارہ سیٹنگ کے لیے پریویو ونڈو کھولیں" };
+            ApplyPrimaryStyle(btnUnicodeSettings, "ActionBtnBgBrush", "ActionBtnFgBrush");
 
             Button btnZoomOut = new Button { Content = "A−", ToolTip = "یونیکوڈ فونٹ چھوٹا کریں" };
             ApplyPrimaryStyle(btnZoomOut, null, null);
@@ -253,28 +253,28 @@ namespace ObsaRex
             ApplyPrimaryStyle(btnZoomIn, null, null);
             btnZoomIn.Margin = new Thickness(2, 3, 3, 3);
 
-            stackPanel2.Children.Add(btnPrev);
-            stackPanel2.Children.Add(txtPage);
-            stackPanel2.Children.Add(txtTotalPages);
-            stackPanel2.Children.Add(btnNext);
-            stackPanel2.Children.Add(btnEdit);
-            stackPanel2.Children.Add(btnSave);
-            stackPanel2.Children.Add(btnAddWordFile);
-            stackPanel2.Children.Add(btnFontSettings);
-            stackPanel2.Children.Add(btnZoomOut);
-            stackPanel2.Children.Add(btnZoomIn);
+            navigationBar.Children.Add(btnPrev);
+            navigationBar.Children.Add(txtPage);
+            navigationBar.Children.Add(txtTotalPages);
+            navigationBar.Children.Add(btnNext);
+            navigationBar.Children.Add(btnEdit);
+            navigationBar.Children.Add(btnSave);
+            navigationBar.Children.Add(btnAddWordFile);
+            navigationBar.Children.Add(btnUnicodeSettings);
+            navigationBar.Children.Add(btnZoomOut);
+            navigationBar.Children.Add(btnZoomIn);
 
-            stackPanel.Children.Add(stackPanel2);
+            stackPanel.Children.Add(navigationBar);
             borderTop.Child = stackPanel;
             Grid.SetRow(borderTop, 0);
-            grid3.Children.Add(borderTop);
+            tabGrid.Children.Add(borderTop);
 
-            Grid grid4 = new Grid();
-            Grid.SetRow(grid4, 1);
+            Grid contentGrid = new Grid();
+            Grid.SetRow(contentGrid, 1);
 
-            grid4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            grid4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
-            grid4.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            contentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            contentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
+            contentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             // Unicode text view
             RichTextBox textBox = new RichTextBox
@@ -288,8 +288,8 @@ namespace ObsaRex
                 Padding = new Thickness(16, 10, 16, 16),
                 BorderThickness = new Thickness(0),
                 FlowDirection = System.Windows.FlowDirection.RightToLeft,
-                Foreground = ObsaRex.Services.ThemeService.HexBrush(readerPalette.TextPrimary),
-                Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.ReaderPageBg),
+                Foreground = ThemeService.HexBrush(readerPalette.TextPrimary),
+                Background = ThemeService.HexBrush(readerPalette.ReaderPageBg),
                 ContextMenu = null
             };
             textBox.ContextMenuOpening += (_, e) => { e.Handled = true; }; // disable context menu entirely
@@ -310,20 +310,20 @@ namespace ObsaRex
                     Padding = new Thickness(8, 2, 8, 2),
                     Background = System.Windows.Media.Brushes.Transparent,
                     BorderBrush = System.Windows.Media.Brushes.Transparent,
-                    Foreground = ObsaRex.Services.ThemeService.HexBrush(readerPalette.TextPrimary),
+                    Foreground = ThemeService.HexBrush(readerPalette.TextPrimary),
                     Cursor = System.Windows.Input.Cursors.Hand
                 };
             }
 
-            Button btnSearchInBook = MakeSelectionButton("📝 نوٹس");
+            Button btnAddNote = MakeSelectionButton("📝 نوٹس");
             Button btnBookmarkPage = MakeSelectionButton("🔖 بک مارک");
-            Button btnSearchInToc = MakeSelectionButton("📑 فہرست");
-            Button btnSearchInTags = MakeSelectionButton("🏷️ ٹیگز");
+            Button btnAddTocItem = MakeSelectionButton("📑 فہرست");
+            Button btnTags = MakeSelectionButton("🏷️ ٹیگز");
 
-            selectionBar.Children.Add(btnSearchInBook);
+            selectionBar.Children.Add(btnAddNote);
             selectionBar.Children.Add(btnBookmarkPage);
-            selectionBar.Children.Add(btnSearchInToc);
-            selectionBar.Children.Add(btnSearchInTags);
+            selectionBar.Children.Add(btnAddTocItem);
+            selectionBar.Children.Add(btnTags);
 
             // Popup opens at the mouse position.
             Popup selectionPopup = new Popup
@@ -335,8 +335,8 @@ namespace ObsaRex
                 VerticalOffset = -44,
                 Child = new Border
                 {
-                    Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.HeaderStart),
-                    BorderBrush = ObsaRex.Services.ThemeService.HexBrush(readerPalette.HeaderBorder),
+                    Background = ThemeService.HexBrush(readerPalette.HeaderStart),
+                    BorderBrush = ThemeService.HexBrush(readerPalette.HeaderBorder),
                     BorderThickness = new Thickness(1.5),
                     CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(6, 5, 6, 5),
@@ -395,10 +395,10 @@ namespace ObsaRex
             string activeHighlightQuery = highlightQuery;
 
             // ── Left panel: display-only page viewer ────────────────────
-            Border panel1Border = new Border
+            Border textPanelBorder = new Border
             {
-                Background = ObsaRex.Services.ThemeService.HexBrush(readerPalette.ReaderPageBg),
-                BorderBrush = ObsaRex.Services.ThemeService.HexBrush(readerPalette.HeaderBorder),
+                Background = ThemeService.HexBrush(readerPalette.ReaderPageBg),
+                BorderBrush = ThemeService.HexBrush(readerPalette.HeaderBorder),
                 BorderThickness = new Thickness(1.5),
                 CornerRadius = new CornerRadius(10),
                 Margin = new Thickness(8, 4, 8, 8),
@@ -406,12 +406,12 @@ namespace ObsaRex
                 ClipToBounds = true,
                 Child = textBox
             };
-            Grid.SetColumn(panel1Border, 0);
-            grid4.Children.Add(panel1Border);
+            Grid.SetColumn(textPanelBorder, 0);
+            contentGrid.Children.Add(textPanelBorder);
 
             GridSplitter splitter = new GridSplitter { Width = 5, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             Grid.SetColumn(splitter, 1);
-            grid4.Children.Add(splitter);
+            contentGrid.Children.Add(splitter);
 
             // ── Right panel: always the PDF ─────────────────────────────
             var embedHost = new System.Windows.Forms.Integration.WindowsFormsHost();
@@ -419,10 +419,10 @@ namespace ObsaRex
 
             embedHost.Child = panel;
             Grid.SetColumn(embedHost, 2);
-            grid4.Children.Add(embedHost);
+            contentGrid.Children.Add(embedHost);
 
-            grid3.Children.Add(grid4);
-            tabItem.Content = grid3;
+            tabGrid.Children.Add(contentGrid);
+            tabItem.Content = tabGrid;
 
             // Escape closes the selection popup
             tabItem.KeyDown += (s, ev) =>
@@ -454,26 +454,26 @@ namespace ObsaRex
             if (isUnicodeOnlyBook)
             {
                 // Unicode-only book: fill 100% left panel for Unicode text view
-                grid4.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
-                grid4.ColumnDefinitions[1].Width = new GridLength(0);
-                grid4.ColumnDefinitions[2].Width = new GridLength(0);
-                stackPanel2.Visibility = Visibility.Visible;
+                contentGrid.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                contentGrid.ColumnDefinitions[1].Width = new GridLength(0);
+                contentGrid.ColumnDefinitions[2].Width = new GridLength(0);
+                navigationBar.Visibility = Visibility.Visible;
             }
             else if (openSideBySide)
             {
                 // Side by side view (PDF + Unicode text shown side-by-side)
-                grid4.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
-                grid4.ColumnDefinitions[1].Width = new GridLength(5);
-                grid4.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
-                stackPanel2.Visibility = Visibility.Visible;
+                contentGrid.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                contentGrid.ColumnDefinitions[1].Width = new GridLength(5);
+                contentGrid.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                navigationBar.Visibility = Visibility.Visible;
             }
             else
             {
                 // Default: PDF view only
-                grid4.ColumnDefinitions[0].Width = new GridLength(0);
-                grid4.ColumnDefinitions[1].Width = new GridLength(0);
-                grid4.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
-                stackPanel2.Visibility = Visibility.Collapsed;
+                contentGrid.ColumnDefinitions[0].Width = new GridLength(0);
+                contentGrid.ColumnDefinitions[1].Width = new GridLength(0);
+                contentGrid.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                navigationBar.Visibility = Visibility.Collapsed;
             }
 
             // Reading Handle creates the Windows Forms window handle if it does not yet exist. The
@@ -488,17 +488,17 @@ namespace ObsaRex
             // The page state and the reader's handlers live in a BookReaderSession.
             var session = new BookReaderSession
             {
-                nw = this,
+                mainWindow = this,
                 book = book,
                 currentPage = currentPage,
                 startPdfPage = startPdfPage,
                 totalBookPages = totalBookPages,
-                finalPdfPath = finalPdfPath2,
+                finalPdfPath = finalPdfPath,
                 isUnicodeOnlyBook = isUnicodeOnlyBook,
-                tabItem2 = tabItem,
-                grid3 = grid3,
-                grid4 = grid4,
-                stackPanel2 = stackPanel2,
+                tabItem = tabItem,
+                tabGrid = tabGrid,
+                contentGrid = contentGrid,
+                navigationBar = navigationBar,
                 txtPage = txtPage,
                 txtTotalPages = txtTotalPages,
                 btnEdit = btnEdit,
@@ -522,16 +522,16 @@ namespace ObsaRex
             // the tab switch and new notes and bookmarks read it.
             tabItem.Tag = new Func<int>(session.GetCurrentPage);
             // The view toggles re-fit the PDF panel through this.
-            grid4.Tag = new Action(session.FitPage);
+            contentGrid.Tag = new Action(session.FitPage);
             // Navigation requested when the book is opened again while already open
-            grid3.Tag = new Action<int, string, bool>(session.NavigateTo);
+            tabGrid.Tag = new Action<int, string, bool>(session.NavigateTo);
 
             textBox.KeyUp += session.OnReaderKeyUp;
             textBox.SelectionChanged += session.OnTextSelectionChanged;
-            btnSearchInBook.Click += session.OnAddNoteClick;
+            btnAddNote.Click += session.OnAddNoteClick;
             btnBookmarkPage.Click += session.OnAddBookmarkClick;
-            btnSearchInToc.Click += session.OnAddTocItemClick;
-            btnSearchInTags.Click += session.OnManageTagsClick;
+            btnAddTocItem.Click += session.OnAddTocItemClick;
+            btnTags.Click += session.OnManageTagsClick;
             panel.Resize += session.OnPanelResize;
             pageTracker.Tick += session.OnPageTrackerTick;
             tabItem.Loaded += session.OnReaderLoaded;
@@ -548,7 +548,7 @@ namespace ObsaRex
             btnZoomIn.Click += session.OnFontPlusClick;
             btnZoomOut.Click += session.OnFontMinusClick;
             btnAddWordFile.Click += session.OnImportWordClick;
-            btnFontSettings.Click += session.OnRealignUnicodeClick;
+            btnUnicodeSettings.Click += session.OnRealignUnicodeClick;
             // Fetch the PDF's total page count in the background
             _ = session.LoadPdfInfoAsync();
 
@@ -585,15 +585,15 @@ namespace ObsaRex
 
         private void BtnAuthors_Click(object sender, RoutedEventArgs e)
         {
-            Views.AuthorsWindow authorsWin = new Views.AuthorsWindow(_database);
+            AuthorsWindow authorsWin = new AuthorsWindow(_database);
             authorsWin.ShowDialog();
         }
 
         private void BtnGlobalAddBook_Click(object sender, RoutedEventArgs e)
         {
-            var custom = new Views.AddBooksWindow(_database, new List<string>());
+            var addBooksWindow = new AddBooksWindow(_database, new List<string>());
             // The library list is reloaded only when the add-books dialog returns true.
-            if (custom.ShowDialog() == true)
+            if (addBooksWindow.ShowDialog() == true)
                 LoadLibrary();
         }
     }

@@ -297,7 +297,7 @@ namespace ObsaRex
 
         private void BtnNewFolder_Click(object sender, RoutedEventArgs e)
         {
-            var win = new ObsaRex.Views.CreateFolderWindow(_allCategories.ToList());
+            var win = new CreateFolderWindow(_allCategories.ToList());
             if (win.ShowDialog() == true)
             {
                 var folderName = win.FolderName;
@@ -338,7 +338,7 @@ namespace ObsaRex
                 return;
             }
 
-            var win = new ObsaRex.Views.MoveBookWindow(catNode.Name, null, _allCategories.ToList());
+            var win = new MoveBookWindow(catNode.Name, null, _allCategories.ToList());
             win.Title = "فولڈر منتقل کریں";
             if (win.ShowDialog() == true)
             {

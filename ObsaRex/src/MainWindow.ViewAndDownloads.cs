@@ -22,29 +22,29 @@ namespace ObsaRex
             // grid. Both layouts are accepted.
             StackPanel toolbarPanel = tabGrid.Children.OfType<Border>().FirstOrDefault()?.Child as StackPanel
                                       ?? tabGrid.Children.OfType<StackPanel>().FirstOrDefault();
-            Grid contentGridInner = tabGrid.Children.OfType<Grid>().FirstOrDefault();
-            // The first Panel inside the toolbar is treated as the player region. Nothing changes
+            Grid contentGrid = tabGrid.Children.OfType<Grid>().FirstOrDefault();
+            // The first Panel inside the toolbar holds the navigation controls. Nothing changes
             // unless both it and the inner grid are found.
-            Panel playerRegionWrap = toolbarPanel?.Children.OfType<Panel>().FirstOrDefault();
+            Panel navigationBar = toolbarPanel?.Children.OfType<Panel>().FirstOrDefault();
 
-            if (contentGridInner != null && playerRegionWrap != null)
+            if (contentGrid != null && navigationBar != null)
             {
                 // A zero-width column 0 means only column 2 is showing, so this switches to column
                 // 0 alone. The side-by-side state has column 0 at 1*, so toggling from side by
                 // side always goes to column 2 alone.
-                if (contentGridInner.ColumnDefinitions[0].Width.Value == 0)
+                if (contentGrid.ColumnDefinitions[0].Width.Value == 0)
                 {
-                    contentGridInner.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
-                    contentGridInner.ColumnDefinitions[1].Width = new GridLength(0);
-                    contentGridInner.ColumnDefinitions[2].Width = new GridLength(0);
-                    playerRegionWrap.Visibility = Visibility.Visible;
+                    contentGrid.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                    contentGrid.ColumnDefinitions[1].Width = new GridLength(0);
+                    contentGrid.ColumnDefinitions[2].Width = new GridLength(0);
+                    navigationBar.Visibility = Visibility.Visible;
                 }
                 else
                 {
-                    contentGridInner.ColumnDefinitions[0].Width = new GridLength(0);
-                    contentGridInner.ColumnDefinitions[1].Width = new GridLength(0);
-                    contentGridInner.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
-                    playerRegionWrap.Visibility = Visibility.Collapsed;
+                    contentGrid.ColumnDefinitions[0].Width = new GridLength(0);
+                    contentGrid.ColumnDefinitions[1].Width = new GridLength(0);
+                    contentGrid.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                    navigationBar.Visibility = Visibility.Collapsed;
 
                     // UpdateLayout forces a measure and arrange pass right away. Without it, the
                     // hosted panel would still report its old client size, which is zero while
@@ -53,14 +53,14 @@ namespace ObsaRex
                     tabGrid.UpdateLayout();
                     // A resize callback stored in the inner grid's Tag takes priority. The
                     // WindowsFormsHost fallback runs only when no such callback is set.
-                    if (contentGridInner.Tag is Action resizeAction) resizeAction();
+                    if (contentGrid.Tag is Action resizeAction) resizeAction();
                     else
                     {
-                        var fileHost = contentGridInner.Children.OfType<WindowsFormsHost>().FirstOrDefault();
+                        var viewerHost = contentGrid.Children.OfType<WindowsFormsHost>().FirstOrDefault();
                         // Resizing is skipped while the panel has no area, because there are no
                         // meaningful dimensions to pass on.
-                        if (fileHost?.Child is System.Windows.Forms.Panel panel && panel.ClientSize.Width > 0 && panel.ClientSize.Height > 0)
-                            MainWindow.NativeMethods.ResizeChildWindows(panel.Handle, panel.ClientSize.Width, panel.ClientSize.Height);
+                        if (viewerHost?.Child is System.Windows.Forms.Panel panel && panel.ClientSize.Width > 0 && panel.ClientSize.Height > 0)
+                            NativeMethods.ResizeChildWindows(panel.Handle, panel.ClientSize.Width, panel.ClientSize.Height);
                     }
                 }
             }
@@ -72,27 +72,27 @@ namespace ObsaRex
 
             StackPanel toolbarPanel = tabGrid.Children.OfType<Border>().FirstOrDefault()?.Child as StackPanel
                                       ?? tabGrid.Children.OfType<StackPanel>().FirstOrDefault();
-            Grid contentGridInner = tabGrid.Children.OfType<Grid>().FirstOrDefault();
-            Panel playerRegionWrap = toolbarPanel?.Children.OfType<Panel>().FirstOrDefault();
+            Grid contentGrid = tabGrid.Children.OfType<Grid>().FirstOrDefault();
+            Panel navigationBar = toolbarPanel?.Children.OfType<Panel>().FirstOrDefault();
 
-            if (contentGridInner != null && playerRegionWrap != null)
+            if (contentGrid != null && navigationBar != null)
             {
-                contentGridInner.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
+                contentGrid.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
                 // The middle column is a fixed 5-pixel gap between the two star-sized halves, so
                 // each half gets an equal share of the remaining width.
-                contentGridInner.ColumnDefinitions[1].Width = new GridLength(5);
-                contentGridInner.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
-                playerRegionWrap.Visibility = Visibility.Visible;
+                contentGrid.ColumnDefinitions[1].Width = new GridLength(5);
+                contentGrid.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);
+                navigationBar.Visibility = Visibility.Visible;
 
                 // This applies the same layout flush and resize as the single-view toggle, because
                 // column 2 has just changed width.
                 tabGrid.UpdateLayout();
-                if (contentGridInner.Tag is Action resizeAction) resizeAction();
+                if (contentGrid.Tag is Action resizeAction) resizeAction();
                 else
                 {
-                    var fileHost = contentGridInner.Children.OfType<WindowsFormsHost>().FirstOrDefault();
-                    if (fileHost?.Child is System.Windows.Forms.Panel panel && panel.ClientSize.Width > 0 && panel.ClientSize.Height > 0)
-                        MainWindow.NativeMethods.ResizeChildWindows(panel.Handle, panel.ClientSize.Width, panel.ClientSize.Height);
+                    var viewerHost = contentGrid.Children.OfType<WindowsFormsHost>().FirstOrDefault();
+                    if (viewerHost?.Child is System.Windows.Forms.Panel panel && panel.ClientSize.Width > 0 && panel.ClientSize.Height > 0)
+                        NativeMethods.ResizeChildWindows(panel.Handle, panel.ClientSize.Width, panel.ClientSize.Height);
                 }
             }
         }
@@ -268,18 +268,18 @@ namespace ObsaRex
                             // A multi-volume book is marked downloaded if any one volume is
                             // available. Any missing volume still makes the download button
                             // appear.
-                            bool anyWolDownloaded = false;
+                            bool anyVolumeDownloaded = false;
                             foreach (BookNode volNode in bookNode.Volumes)
                             {
                                 if (volNode.BookData != null)
                                 {
                                     bool isAvailable = unicodeBookIds.Contains(volNode.BookData.Id) || PdfPathHelper.IsBookPdfAvailableFast(volNode.BookData, targetFolder, dirCache);
                                     volNode.IsDownloaded = isAvailable;
-                                    if (isAvailable) anyWolDownloaded = true;
+                                    if (isAvailable) anyVolumeDownloaded = true;
                                     else hasMissingBooks = true;
                                 }
                             }
-                            bookNode.IsDownloaded = anyWolDownloaded;
+                            bookNode.IsDownloaded = anyVolumeDownloaded;
                         }
                     }
                 }

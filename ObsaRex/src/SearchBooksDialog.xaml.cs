@@ -64,7 +64,7 @@ namespace ObsaRex
 
         public void ApplyActiveTheme()
         {
-            ObsaRex.Services.ThemeService.ApplyTheme(this);
+            ThemeService.ApplyTheme(this);
         }
 
         private void UpdateResultCount(string text)
