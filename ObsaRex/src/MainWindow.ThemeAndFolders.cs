@@ -599,8 +599,8 @@ namespace ObsaRex
                 {
                     // The book is found by the text of the first TextBlock in the tab header. This
                     // relies on book names mapping to a single book.
-                    var titleIdTextBlock = headerGrid.Children.OfType<TextBlock>().FirstOrDefault();
-                    string? title = titleIdTextBlock?.Text;
+                    var titleTextBlock = headerGrid.Children.OfType<TextBlock>().FirstOrDefault();
+                    string? title = titleTextBlock?.Text;
                     if (!string.IsNullOrEmpty(title))
                     {
                         var b = _database.GetBookByName(title);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -54,7 +55,7 @@ namespace ObsaRex
 
             var tocList = _database.GetBookTOC(bookId.Value);
 
-            var rootNodes = new System.Collections.ObjectModel.ObservableCollection<TocNode>();
+            var rootNodes = new ObservableCollection<TocNode>();
             var nodeMap = new Dictionary<int, TocNode>();
 
             // The first pass maps every id before any linking. A child listed before its parent
@@ -85,7 +86,7 @@ namespace ObsaRex
             // ones that don't match.
             if (!string.IsNullOrWhiteSpace(query))
             {
-                var filteredRoot = new System.Collections.ObjectModel.ObservableCollection<TocNode>();
+                var filteredRoot = new ObservableCollection<TocNode>();
                 foreach (var node in rootNodes)
                 {
                     if (FilterTocNode(node, query))
@@ -102,7 +103,7 @@ namespace ObsaRex
 
         private bool FilterTocNode(TocNode node, string query)
         {
-            bool match = node.ItemData?.Title != null && Services.ArabicTextHelper.ContainsNormalized(node.ItemData.Title, query);
+            bool match = node.ItemData?.Title != null && ArabicTextHelper.ContainsNormalized(node.ItemData.Title, query);
             
             bool childMatch = false;
             // Every child is visited with no early exit, so each matching branch gets expanded,
@@ -346,17 +347,17 @@ namespace ObsaRex
             {
                 if (child is BookNode bookNode && bookNode.BookData != null)
                 {
-                    string pdfRelativePath = PdfPathHelper.ResolvePdfPath(bookNode.BookData, _database);
+                    string pdfPath = PdfPathHelper.ResolvePdfPath(bookNode.BookData, _database);
                     // A book whose PDF path can't be resolved or doesn't exist is skipped without
                     // an error.
-                    if (!string.IsNullOrEmpty(pdfRelativePath) && File.Exists(pdfRelativePath))
+                    if (!string.IsNullOrEmpty(pdfPath) && File.Exists(pdfPath))
                     {
                         if (exportPdf)
                         {
                             context.ReportProgress("پی ڈی ایف: " + bookNode.BookData.Name);
                             string targetPdfPath = Path.Combine(currentPath, bookNode.BookData.Name + ".pdf");
                             // An existing file with the same book name is overwritten.
-                            File.Copy(pdfRelativePath, targetPdfPath, true);
+                            File.Copy(pdfPath, targetPdfPath, true);
                         }
                         
                         if (exportUmm)
@@ -469,18 +470,18 @@ namespace ObsaRex
             if (!(sender is MenuItem menuItem)) return;
             if (!(menuItem.DataContext is TocNode node)) return;
 
-            System.Collections.ObjectModel.ObservableCollection<TocNode>? siblings = null;
+            ObservableCollection<TocNode>? siblings = null;
             // A ParentId of 0 is treated the same as null, meaning root level.
             if (node.ItemData.ParentId == null || node.ItemData.ParentId == 0)
             {
                 // Siblings come from the list currently shown. While a search filter is active,
                 // the root list is the filtered one, so the neighbour may not be the stored
                 // neighbour.
-                siblings = TocTreeView.ItemsSource as System.Collections.ObjectModel.ObservableCollection<TocNode>;
+                siblings = TocTreeView.ItemsSource as ObservableCollection<TocNode>;
             }
             else
             {
-                var rootNodes = TocTreeView.ItemsSource as System.Collections.ObjectModel.ObservableCollection<TocNode>;
+                var rootNodes = TocTreeView.ItemsSource as ObservableCollection<TocNode>;
                 var parentNode = FindTocNodeById(rootNodes, node.ItemData.ParentId.Value);
                 if (parentNode != null)
                 {
@@ -512,7 +513,7 @@ namespace ObsaRex
         /// <summary>
         /// This is a depth-first search that returns the first node with the id, or null.
         /// </summary>
-        private TocNode? FindTocNodeById(System.Collections.ObjectModel.ObservableCollection<TocNode>? nodes, int id)
+        private TocNode? FindTocNodeById(ObservableCollection<TocNode>? nodes, int id)
         {
             if (nodes == null) return null;
             foreach (var node in nodes)
@@ -580,12 +581,12 @@ namespace ObsaRex
                     var tocItems = _database.GetBookTOC(bookNode.BookData.Id);
                     packageData.BooksToc[bookNode.BookData.Id] = tocItems;
 
-                    string pdfRelativePath = PdfPathHelper.ResolvePdfPath(bookNode.BookData, _database);
-                    if (includePdf && !string.IsNullOrEmpty(pdfRelativePath) && File.Exists(pdfRelativePath))
+                    string pdfPath = PdfPathHelper.ResolvePdfPath(bookNode.BookData, _database);
+                    if (includePdf && !string.IsNullOrEmpty(pdfPath) && File.Exists(pdfPath))
                     {
                         context.ReportProgress("پی ڈی ایف کاپی ہو رہی ہے: " + bookNode.BookData.Name);
                         string pdfTargetPath = Path.Combine(tempDir, "pdfs", bookNode.BookData.Id + ".pdf");
-                        File.Copy(pdfRelativePath, pdfTargetPath, true);
+                        File.Copy(pdfPath, pdfTargetPath, true);
                     }
                 }
                 else if (child is CategoryNode subFolder)

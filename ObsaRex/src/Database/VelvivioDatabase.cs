@@ -72,10 +72,10 @@ namespace ObsaRex.Database
             connectionString = $"Data Source={dbPath};";
             // Schema creation and migrations run in the constructor, so every new instance opens
             // the database and runs them again.
-            InitializeRecentBooksTable();
+            InitializeTables();
         }
 
-        private void InitializeRecentBooksTable()
+        private void InitializeTables()
         {
             using var connection = new SqliteConnection(connectionString);
             connection.Open();
@@ -930,9 +930,9 @@ namespace ObsaRex.Database
             }
         }
 
-        public System.Collections.Generic.HashSet<int> GetBookIdsWithUnicode()
+        public HashSet<int> GetBookIdsWithUnicode()
         {
-            var result = new System.Collections.Generic.HashSet<int>();
+            var result = new HashSet<int>();
             using var connection = new SqliteConnection(connectionString);
             connection.Open();
             try
@@ -1130,17 +1130,17 @@ namespace ObsaRex.Database
             });
         }
 
-        public void SaveBookPagesBulk(int bookId, System.Collections.Generic.Dictionary<int, string> pages, int startPdfPage = 1)
+        public void SaveBookPagesBulk(int bookId, Dictionary<int, string> pages, int startPdfPage = 1)
         {
             SaveBookPagesBulkInternal(bookId, pages, startPdfPage, clearExistingFirst: false);
         }
 
-        public void ReplaceBookPagesBulk(int bookId, System.Collections.Generic.Dictionary<int, string> pages, int startPdfPage = 1)
+        public void ReplaceBookPagesBulk(int bookId, Dictionary<int, string> pages, int startPdfPage = 1)
         {
             SaveBookPagesBulkInternal(bookId, pages, startPdfPage, clearExistingFirst: true);
         }
 
-        private void SaveBookPagesBulkInternal(int bookId, System.Collections.Generic.Dictionary<int, string> pages, int startPdfPage, bool clearExistingFirst)
+        private void SaveBookPagesBulkInternal(int bookId, Dictionary<int, string> pages, int startPdfPage, bool clearExistingFirst)
         {
             using var connection = new SqliteConnection(connectionString);
             connection.Open();

@@ -49,7 +49,7 @@ namespace ObsaRex.Views
                     if (p.Total.HasValue && p.Total.Value > 0)
                     {
                         double totalMb = p.Total.Value / 1048576.0;
-                        int pct = Math.Clamp((int)System.Math.Round(p.Downloaded * 100.0 / p.Total.Value), 0, 100);
+                        int pct = Math.Clamp((int)Math.Round(p.Downloaded * 100.0 / p.Total.Value), 0, 100);
                         UpdateProgressBar.Value = pct;
                         TxtProgressPercent.Text = $"{pct}%";
                         TxtBytesInfo.Text = $"{mb:0.0} / {totalMb:0.0} MB";

@@ -343,7 +343,7 @@ public partial class CloudDownloadWindow : Window
                 // example, TotalCount 4, CurrentIndex 2 and half the bytes received gives (1 +
                 // 0.5) * 100 / 4 = 37.5%.
                 double overallProcessed = p.CurrentBookSucceeded.HasValue
-                    ? (double)p.CurrentIndex
+                    ? p.CurrentIndex
                     : (p.CurrentIndex - 1 + fracInCurrBook);
                 double overallPct = overallProcessed * 100.0 / p.TotalCount;
                 OverallProgressBar.Value = Math.Clamp(overallPct, 0, 100);
