@@ -49,19 +49,19 @@ public class BookNode : System.ComponentModel.INotifyPropertyChanged
 
     public bool IsDownloaded
     {
-        get => IsMultiVolume ? Downloaded : NeedsDownload == false;
+        get => IsMultiVolume ? Downloaded : !NeedsDownload;
         set { Downloaded = value; if (BookData != null) BookData.Downloaded = value; NotifyPropertiesChanged(); }
     }
 
-    public bool CanAttemptDownload => Downloaded == false && BookData != null && NeedsDownload;
+    public bool CanAttemptDownload => !Downloaded && BookData != null && NeedsDownload;
 
     /// <summary>
     /// A single book needs download only when BookData exists and is not downloaded, so one without
     /// BookData counts as downloaded.
     /// </summary>
-    public bool NeedsDownload => IsMultiVolume ? (DownloadedVolumes is <= 0 || TotalVolumes is null || DownloadedVolumes < TotalVolumes) : BookData is { Downloaded: false };
+    public bool NeedsDownload => IsMultiVolume ? (DownloadedVolumes <= 0 || TotalVolumes is null || DownloadedVolumes < TotalVolumes) : BookData is { Downloaded: false };
 
-    public bool ShowDownloadButton => Convert.ToBoolean(CanAttemptDownload);
+    public bool ShowDownloadButton => CanAttemptDownload;
 
     public bool ShowDownloadedText => IsDownloaded;
 }
