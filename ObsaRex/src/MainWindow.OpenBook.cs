@@ -135,10 +135,10 @@ namespace ObsaRex
                 Margin = new Thickness(4, 0, 0, 0),
                 Width = 20,
                 Height = 20,
-                Background = System.Windows.Media.Brushes.Transparent,
-                BorderBrush = System.Windows.Media.Brushes.Transparent,
-                Foreground = System.Windows.Media.Brushes.Gray,
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Background = Brushes.Transparent,
+                BorderBrush = Brushes.Transparent,
+                Foreground = Brushes.Gray,
+                Cursor = Cursors.Hand,
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(closeBtn, 1);
@@ -190,14 +190,14 @@ namespace ObsaRex
 
             StackPanel stackPanel = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                Background = System.Windows.Media.Brushes.Transparent
+                Orientation = Orientation.Horizontal,
+                Background = Brushes.Transparent
             };
 
             // ── Navigation Controls ──────────────────────────────────────────
             WrapPanel navigationBar = new WrapPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Orientation = Orientation.Horizontal,
                 Visibility = Visibility.Collapsed,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(6, 2, 6, 2)
@@ -214,7 +214,7 @@ namespace ObsaRex
                 VerticalAlignment = VerticalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center,
                 TextAlignment = TextAlignment.Center,
-                FontWeight = System.Windows.FontWeights.Bold,
+                FontWeight = FontWeights.Bold,
                 FontSize = 14,
                 Margin = new Thickness(4, 0, 2, 0)
             };
@@ -225,7 +225,7 @@ namespace ObsaRex
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(2, 0, 6, 0),
                 FontSize = 13,
-                Foreground = System.Windows.Media.Brushes.DimGray
+                Foreground = Brushes.DimGray
             };
 
             Button btnNext = new Button { Content = "اگلا صفحہ ▶" };
@@ -287,7 +287,7 @@ namespace ObsaRex
                 FontSize = 20,
                 Padding = new Thickness(16, 10, 16, 16),
                 BorderThickness = new Thickness(0),
-                FlowDirection = System.Windows.FlowDirection.RightToLeft,
+                FlowDirection = FlowDirection.RightToLeft,
                 Foreground = ThemeService.HexBrush(readerPalette.TextPrimary),
                 Background = ThemeService.HexBrush(readerPalette.ReaderPageBg),
                 ContextMenu = null
@@ -297,8 +297,8 @@ namespace ObsaRex
             // Selection popup: shown when the user selects text in the Unicode view
             StackPanel selectionBar = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                FlowDirection = System.Windows.FlowDirection.RightToLeft
+                Orientation = Orientation.Horizontal,
+                FlowDirection = FlowDirection.RightToLeft
             };
 
             Button MakeSelectionButton(string text)
@@ -308,10 +308,10 @@ namespace ObsaRex
                     Content = text,
                     Margin = new Thickness(2, 0, 2, 0),
                     Padding = new Thickness(8, 2, 8, 2),
-                    Background = System.Windows.Media.Brushes.Transparent,
-                    BorderBrush = System.Windows.Media.Brushes.Transparent,
+                    Background = Brushes.Transparent,
+                    BorderBrush = Brushes.Transparent,
                     Foreground = ThemeService.HexBrush(readerPalette.TextPrimary),
-                    Cursor = System.Windows.Input.Cursors.Hand
+                    Cursor = Cursors.Hand
                 };
             }
 
@@ -409,7 +409,7 @@ namespace ObsaRex
             Grid.SetColumn(textPanelBorder, 0);
             contentGrid.Children.Add(textPanelBorder);
 
-            GridSplitter splitter = new GridSplitter { Width = 5, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            GridSplitter splitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Center };
             Grid.SetColumn(splitter, 1);
             contentGrid.Children.Add(splitter);
 

@@ -279,7 +279,7 @@ public partial class SettingsWindow : Window
                 {
                     progressWindow.ProgressMessage.Report("ڈیٹا بیس ایکسپورٹ ہو رہا ہے...");
                     
-                    // 1. Export Database
+                    // Export the database
                     string sourceDbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "velvivio.db");
                     string exportDbPath = Path.Combine(exportPath, "velvivio.db");
                     // Any velvivio.db already in the chosen folder is overwritten.

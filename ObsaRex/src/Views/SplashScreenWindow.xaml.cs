@@ -19,7 +19,7 @@ namespace ObsaRex.Views
             InitializeComponent();
             _isPreview = isPreview;
 
-            // 1. Load persisted setting dynamically from database if not explicitly passed in
+            // Load the persisted setting dynamically from database if not explicitly passed in
             if (string.IsNullOrEmpty(designId))
             {
                 try

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using ObsaRex.Services;
 using MaterialDesignThemes.Wpf;
-using WpfPath = System.IO.Path;
 
 namespace ObsaRex.Views
 {
@@ -57,7 +56,7 @@ namespace ObsaRex.Views
 
         public int TotalPdfPages => _totalPdfPages;
 
-        // 1. Constructor for physical .docx import
+        // Constructor for a physical .docx import
         public WordPdfCompareWindow(string pdfPath, string wordPath, int initialPdfPage = 1, int initialWordPage = 1)
         {
             InitializeComponent();
@@ -73,7 +72,7 @@ namespace ObsaRex.Views
             Closed += WordPdfCompareWindow_Closed;
         }
 
-        // 2. Constructor for already fetched/imported in-memory Word pages and headings
+        // Constructor for already fetched/imported in-memory Word pages and headings
         public WordPdfCompareWindow(string pdfPath, List<string> existingPages, List<WordHeading> existingHeadings, int initialPdfPage = 1)
         {
             InitializeComponent();
