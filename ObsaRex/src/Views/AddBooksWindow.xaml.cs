@@ -458,17 +458,17 @@ namespace ObsaRex.Views
                         }
                     }
 
-                    int bookIdOriginal = _database.AddBook(book);
+                    int newBookId = _database.AddBook(book);
 
                     // Save bulk pages for single files
                     if (_selectedFiles.Count == 1 && _alignedWordPages != null && _alignedWordPages.Count > 0)
                     {
-                        _database.SaveBookPagesBulk(bookIdOriginal, _alignedWordPages, _startPdfPage);
+                        _database.SaveBookPagesBulk(newBookId, _alignedWordPages, _startPdfPage);
 
                         // Save aligned TOC items to book_toc
                         if (_alignedTocItems != null && _alignedTocItems.Count > 0)
                         {
-                            _database.SaveBookTocHierarchy(bookIdOriginal, _alignedTocItems, true);
+                            _database.SaveBookTocHierarchy(newBookId, _alignedTocItems, true);
                         }
                     }
                 }
