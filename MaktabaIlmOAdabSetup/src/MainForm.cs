@@ -61,7 +61,7 @@ namespace MaktabaIlmOAdabSetup
             // Set icon safely
             try
             {
-                this.Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+                this.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             }
             catch { /* ignore */ }
 
